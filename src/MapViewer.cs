@@ -15,19 +15,6 @@ using System.Drawing.Drawing2D;
 
 namespace MapViewer
 {
-    public struct MapPosition
-    {
-        public double Latitude;
-        public double Longitude;
-
-        public MapPosition(double latitude, double longitude)
-        {
-            Latitude = latitude;
-            Longitude = longitude;
-        }
-    }
-    
-
     class VELDATIXMapPointObject
     {
         public int objectId;       
@@ -281,10 +268,4 @@ namespace MapViewer
         }
     }
 
-    public struct CoverageMapInfo
-    {
-        public MapPosition MinPosition;
-        public MapPosition MaxPosition;
-        public System.Drawing.Bitmap Bitmap;
-    }
 }

@@ -278,8 +278,8 @@ namespace MapViewer
                         int strWidth = Math.Max(curDateStringWidth, curTimeStringWidth);
                         var strHeight = 34;
 
-                        float iconSize = MapSettings.MapIconFormat == MapIconFormat.Large ? 16 : 24;
-                        float backSize = MapSettings.MapIconFormat == MapIconFormat.Large ? 22 : 30;
+                        float iconSize = MapSettings.MapIconFormat == 0 ? 16 : 24;
+                        float backSize = MapSettings.MapIconFormat == 0 ? 22 : 30;
                         float cursorSize = iconSize + 2;
                         if (dpiXkoef != 1.0f)
                         {
@@ -291,7 +291,7 @@ namespace MapViewer
                         var pos = GlobalToScreen(new System.Windows.Point(lon, lat));
                         if (pos.X != 0 || pos.Y != 0)
                         {
-                            float radiusCorner = MapSettings.MapIconFormat == MapIconFormat.Large ? 2 : 4;
+                            float radiusCorner = MapSettings.MapIconFormat == 0 ? 2 : 4;
                             if (dpiXkoef != 1.0f)
                             {
                                 radiusCorner *= dpiXkoef;

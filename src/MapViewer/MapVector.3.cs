@@ -11,6 +11,7 @@ namespace MapViewer {
 	using System.Windows.Media.Animation;
 	using System.Windows.Threading;
 	using System.Linq;
+	using Common;
 	using System.Drawing;
 	using System.Drawing.Drawing2D;
 	using Point = System.Drawing.Point;

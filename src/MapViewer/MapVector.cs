@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Windows;
 using System.IO;
-using GWXViewer;
 using System.Text;
 using System.Globalization;
 using System.Linq;
@@ -12,7 +11,6 @@ using System.Xml;
 using System.Collections.ObjectModel;
 using System.Drawing.Drawing2D;
 using Common;
-using MapViewer.Actions;
 
 namespace MapViewer
 {
@@ -699,8 +697,8 @@ namespace MapViewer
                 veldatixFormSize *= dpiXkoef;
             }
 
-            var titleFont = new Font("Arial", 9, FontStyle.Bold);
-            var noteFont = new Font("Arial", 9, FontStyle.Regular);
+            var titleFont = new Font("Arial", 9, System.Drawing.FontStyle.Bold);
+            var noteFont = new Font("Arial", 9, System.Drawing.FontStyle.Regular);
 
             var sb = new SolidBrush(Color.FromArgb(255, 255, 255, 255));
             var halo = new SolidBrush(Color.FromArgb(180, 255, 255, 255));

@@ -6,7 +6,7 @@ namespace MapViewer
 {
     public partial class MapVector : Map
     {
-        public static int MaxPolygonTypes = 256;
+        public const int MaxPolygonTypes = 256;
 
         private class MyControl : System.Windows.Forms.Control
         {

@@ -336,7 +336,7 @@ namespace MapViewer
 
                         if (firstDraw)
                         {
-                            mapParent.graphics.DrawString(DynamicValue.Translation("Loading") + " \"" + Path.GetFileNameWithoutExtension(Caption) + "\"...", new Font("Times new roman", 14, FontStyle.Italic),
+                            mapParent.graphics.DrawString(D.W("Loading") + " \"" + Path.GetFileNameWithoutExtension(Caption) + "\"...", new Font("Times new roman", 14, FontStyle.Italic),
                                     Brushes.Black, x + 1, y + 1, sf);
 
                             mapParent.graphics.DrawRectangle(Pens.Black, pX - 2, pY - 2, 404, 14);

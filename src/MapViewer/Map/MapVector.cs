@@ -9,7 +9,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using TatukGIS.NDK;
 
 namespace MapViewer
 {
@@ -621,12 +620,12 @@ namespace MapViewer
                             if (id < CurMapLayer.MapObjects.Count)
                             {
                                 objectName = CurMapLayer.MapObjects[id].Name;
-                                if (CurMapLayer.MapObjects[id].PrimitiveType == 1 && CurMapLayer.MapObjects[id].Type < Common.Types.PolygonsTypes.Length)
-                                    objectType = Common.Types.PolygonsTypes[CurMapLayer.MapObjects[id].Type].Description;
-                                if (CurMapLayer.MapObjects[id].PrimitiveType == 2 && CurMapLayer.MapObjects[id].Type < Common.Types.LinesTypes.Length)
-                                    objectType = Common.Types.LinesTypes[CurMapLayer.MapObjects[id].Type].Description;
-                                if (CurMapLayer.MapObjects[id].PrimitiveType == 3 && CurMapLayer.MapObjects[id].Type < Common.Types.LabelType.Length)
-                                    objectType = Common.Types.LabelType[CurMapLayer.MapObjects[id].Type].Description;
+                                if (CurMapLayer.MapObjects[id].PrimitiveType == 1 && CurMapLayer.MapObjects[id].Type < Types.PolygonsTypes.Length)
+                                    objectType = Types.PolygonsTypes[CurMapLayer.MapObjects[id].Type].Description;
+                                if (CurMapLayer.MapObjects[id].PrimitiveType == 2 && CurMapLayer.MapObjects[id].Type < Types.LinesTypes.Length)
+                                    objectType = Types.LinesTypes[CurMapLayer.MapObjects[id].Type].Description;
+                                if (CurMapLayer.MapObjects[id].PrimitiveType == 3 && CurMapLayer.MapObjects[id].Type < Types.LabelType.Length)
+                                    objectType = Types.LabelType[CurMapLayer.MapObjects[id].Type].Description;
                             }
                             else
                             {

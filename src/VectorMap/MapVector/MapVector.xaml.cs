@@ -81,9 +81,9 @@ namespace MapViewer
 
         private Graphics graphics, graphicsMain, graphicsDetect, graphicsTrackAnimate;
 
-        private readonly List<MapLayer> mapLayers = new List<MapLayer>();
+        private List<MapLayer> mapLayers = new List<MapLayer>();
 
-        private readonly List<Country> countries = new List<Country>();
+        private List<Country> countries = new List<Country>();
 
         private MyControl controlMain;
 
@@ -714,14 +714,14 @@ namespace MapViewer
             ApplyOffsetCoverage();
 
             if ((mapCoverage.Rectangle.Right <= MapBounds.Left) || (mapCoverage.Rectangle.Left >= MapBounds.Right) ||
-                (mapCoverage.Rectangle.Bottom >= MapBounds.Top) || (mapCoverage.Rectangle.Top <= mapCoverage.Rectangle.Bottom))
+                (mapCoverage.Rectangle.Top >= MapBounds.Top) || (mapCoverage.Rectangle.Bottom <= MapBounds.Bottom))
                 return 1;
 
             viewerX = ((mapCoverage.Rectangle.Left + mapCoverage.Rectangle.Right) / 2) - MapBounds.Left;
             viewerY = ((mapCoverage.Rectangle.Top + mapCoverage.Rectangle.Bottom) / 2) - MapBounds.Bottom;
 
             double zoomX = ((MapBounds.Right - MapBounds.Left) / (mapCoverage.Rectangle.Right - mapCoverage.Rectangle.Left)) / 2 * 1.2;
-            double zoomY = ((MapBounds.Top - MapBounds.Bottom) / (mapCoverage.Rectangle.Top - mapCoverage.Rectangle.Bottom)) / 2 * 1.2;
+            double zoomY = ((MapBounds.Top - MapBounds.Bottom) / (mapCoverage.Rectangle.Bottom - mapCoverage.Rectangle.Top)) / 2 * 1.2;
 
             zoom = (zoomX > zoomY) ? zoomY : zoomX;
 
