@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Security.Permissions;
 using System.Windows;
+using Common;
 
 namespace MapViewer
 {
