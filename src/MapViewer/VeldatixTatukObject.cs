@@ -104,7 +104,7 @@ namespace MapViewer
 			Index = index;
 			BaseColor = Color.LightGray;
 
-			Shp = abonentLayer.CreateShape(TGIS_ShapeType.TGIS_ShapeTypePoint);
+			Shp = abonentLayer.CreateShape(TGIS_ShapeType.Point);
 
 			Shp.TagPointer = this;
 
@@ -136,7 +136,7 @@ namespace MapViewer
 			// Удаляем объект со слоя
 			abonentLayer.Items.Remove(Shp);
 			// Создаём новый
-			Shp = abonentLayer.CreateShape(TGIS_ShapeType.TGIS_ShapeTypePoint);
+			Shp = abonentLayer.CreateShape(TGIS_ShapeType.Point);
 
 			Shp.TagPointer = this;
 
