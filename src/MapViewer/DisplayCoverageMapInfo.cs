@@ -14,7 +14,9 @@ namespace MapViewer
 
     public struct DisplayCoverageMapInfo
     {
+        // Верхний левый (северо-западный) угол картинки
         public MapPosition MinPosition;
+        // Нижний правый (юго-восточный) угол картинки
         public MapPosition MaxPosition;
         public System.Drawing.Bitmap Bitmap;
     }

@@ -714,14 +714,14 @@ namespace MapViewer
             ApplyOffsetCoverage();
 
             if ((mapCoverage.Rectangle.Right <= MapBounds.Left) || (mapCoverage.Rectangle.Left >= MapBounds.Right) ||
-                (mapCoverage.Rectangle.Top >= MapBounds.Top) || (mapCoverage.Rectangle.Bottom <= MapBounds.Bottom))
+                (mapCoverage.Rectangle.Bottom >= MapBounds.Top) || (mapCoverage.Rectangle.Top <= MapBounds.Bottom))
                 return 1;
 
             viewerX = ((mapCoverage.Rectangle.Left + mapCoverage.Rectangle.Right) / 2) - MapBounds.Left;
             viewerY = ((mapCoverage.Rectangle.Top + mapCoverage.Rectangle.Bottom) / 2) - MapBounds.Bottom;
 
             double zoomX = ((MapBounds.Right - MapBounds.Left) / (mapCoverage.Rectangle.Right - mapCoverage.Rectangle.Left)) / 2 * 1.2;
-            double zoomY = ((MapBounds.Top - MapBounds.Bottom) / (mapCoverage.Rectangle.Bottom - mapCoverage.Rectangle.Top)) / 2 * 1.2;
+            double zoomY = ((MapBounds.Top - MapBounds.Bottom) / (mapCoverage.Rectangle.Top - mapCoverage.Rectangle.Bottom)) / 2 * 1.2;
 
             zoom = (zoomX > zoomY) ? zoomY : zoomX;
 
