@@ -432,6 +432,40 @@ namespace MapViewer
                     }
                 }
             }
+            //Отрисовка названий полигонов
+            if (renderType == 0 && ShowBuildingNames)
+            {
+                for (int rendertype = 0; rendertype < MaxPolygonTypes; rendertype++)
+                {
+                    for (int i = 0; i < visibleRegions.Count; ++i)
+                    {
+                        CurRegionVisiblePolygons = CurMapLayer.Polygons[visibleRegions[i].X][visibleRegions[i].Y];
+                        for (int j = 0; j < CurRegionVisiblePolygons[rendertype].Count; ++j)
+                        {
+                            int n = CurRegionVisiblePolygons[rendertype][j];
+                            int type = CurMapLayerObjects[n].Type;
+                            Point[] points = CurMapLayerObjects[n].ScreenPoints[0];
+                            if (type < Types.PolygonsTypes.Length && Types.PolygonsTypes[type].Font != null && CurMapLayerObjects[n].Name != "" && points.Length > 0)
+                            {
+                                int left = points[0].X, top = points[0].Y, right = points[0].X, bottom = points[0].Y;
+                                foreach (Point point in points)
+                                {
+                                    left = Math.Min(left, point.X);
+                                    top = Math.Min(top, point.Y);
+                                    right = Math.Max(right, point.X);
+                                    bottom = Math.Max(bottom, point.Y);
+                                }
+                                var x = (left + right) / 2;
+                                var y = (top + bottom) / 2;
+                                if (IsCanPrint(x, y, 5))
+                                {
+                                    gr.DrawString(CurMapLayerObjects[n].Name, Types.PolygonsTypes[type].Font, Brushes.Black, (float)x, (float)y, strFormat);
+                                }
+                            }
+                        }
+                    }
+                }
+            }
             if (renderType == 0 && ShowRoadNames)
             {
                 for (int i = 0; i < visibleRegions.Count; ++i)
