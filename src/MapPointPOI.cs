@@ -104,6 +104,7 @@ namespace MapViewer {
                     if (pointInfo.ShowOnMap) {
                         if (Pushpin.Location.Latitude != pointInfo.Latitude || Pushpin.Location.Longitude != pointInfo.Longitude) Pushpin.Location = map.GetLocation(pointInfo.Latitude, pointInfo.Longitude);
                         Pushpin.Name = pointInfo.Name;
+                        if (this.objectIcon != null) Pushpin.Symbol = this.objectIcon.ID;
                     }
                     else {
                         Pushpin.Delete();

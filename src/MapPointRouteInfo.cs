@@ -18,14 +18,12 @@ namespace MapViewer {
 
         public void SetColor(string newcolor) {
             this.MapRouteInfo.SetColor(newcolor);
-            if (Route != null) {
-                try {
-                    int iColor = int.Parse("AA" + this.MapRouteInfo.Color.Substring(3), System.Globalization.NumberStyles.HexNumber);
-                    color = Color.FromArgb(iColor);
-                }
-                catch { }
-                Route.Line.ForeColor = ColorTranslator.ToOle(color);
+            try {
+                int iColor = int.Parse("AA" + this.MapRouteInfo.Color.Substring(3), System.Globalization.NumberStyles.HexNumber);
+                color = Color.FromArgb(iColor);
             }
+            catch { }
+            if (Route != null) Route.Line.ForeColor = ColorTranslator.ToOle(color);
         }
 
         public void ShowRoute(AxMapPoint.AxMappointControl axMappointControl) {

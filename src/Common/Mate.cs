@@ -123,6 +123,7 @@ namespace Common
 					ErrorHandler.SaveError(e, ErrorType.Error, ErrorSource.MapViewer, "GetPlaceAddress");
 					return;
 				}
+				MapViewer.D.Init();
 				var form = new System.Windows.Forms.Form
 				{
 					Text = MapViewer.D.W("Place address"),

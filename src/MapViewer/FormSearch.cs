@@ -24,6 +24,7 @@ namespace MapViewer
 
 		public void InitializeComponent()
 		{
+			D.Init();
 			Text = D.W("Find");
 			FormBorderStyle = FormBorderStyle.FixedDialog;
 			StartPosition = FormStartPosition.CenterParent;

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using MapViewer;
 using MapViewer.Forms;
@@ -6,6 +7,12 @@ using Xunit;
 
 public class DialogTests
 {
+	// D.Init may have run in another test: each window must load the localization itself
+	internal static void UnloadLocalization()
+	{
+		typeof(D).GetField("rs", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+	}
+
 	private static DialogResult ShowAndAnswer(Form form, System.Action<Form> answer)
 	{
 		form.Shown += (s, e) => form.BeginInvoke(new MethodInvoker(() => answer(form)));
@@ -20,7 +27,7 @@ public class DialogTests
 	[Fact]
 	public void RouteVertexFormShowsTheVertexAndHandsBackTheEdit()
 	{
-		D.Init();
+		UnloadLocalization();
 		string shownName = null;
 		bool shownKeyPoint = false;
 		var form = new RouteVertexForm { VertexName = "Gate", IsKeyPoint = true };
@@ -34,6 +41,7 @@ public class DialogTests
 			Click(f, DialogResult.OK);
 		});
 
+		Assert.Equal("Route point", form.Text);
 		Assert.Equal("Gate", shownName);
 		Assert.True(shownKeyPoint);
 		Assert.Equal(DialogResult.OK, result);
@@ -46,8 +54,10 @@ public class DialogTests
 	{
 		foreach (var button in new[] { DialogResult.OK, DialogResult.Cancel })
 		{
+			UnloadLocalization();
 			var form = new FormSearch(null);
 			form.InitializeComponent();
+			Assert.Equal("Find", form.Text);
 			ShowAndAnswer(form, f =>
 			{
 				f.Controls.OfType<TextBox>().Single().Text = "Bank";

@@ -60,6 +60,11 @@ public class MapPointTests
 
 		Assert.NotNull(route.BeginEditRoute(control));
 		Assert.Null(route.Route);
+
+		route.SetColor("#FF112233");
+		route.EndEditRoute();
+		route.ShowRoute(control);
+		Assert.Equal(0x332211, route.Route.Line.ForeColor);
 	}
 
 	[Fact]
@@ -79,6 +84,11 @@ public class MapPointTests
 		Assert.NotNull(map.Symbols.ItemByID(poi.Pushpin.Symbol));
 		map.GoToLatLong(50.01, 10.02, 0);
 		Assert.Same(poi.Pushpin, map.ObjectsFromPoint(200, 150).Cast<object>().Single());
+
+		pointInfo.Icon = Mate.strAppFolder + "Resources/StationDefault.bmp";
+		poi.SetIcon(pointInfo);
+		poi.ShowObjectOnMap(pointInfo);
+		Assert.NotNull(map.Symbols.ItemByID(poi.Pushpin.Symbol));
 
 		pointInfo.ShowOnMap = false;
 		poi.ShowObjectOnMap(pointInfo);

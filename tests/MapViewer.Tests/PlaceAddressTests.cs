@@ -47,6 +47,7 @@ public class PlaceAddressTests
 	{
 		using (StartGeoService(FreePort()))
 		{
+			DialogTests.UnloadLocalization();
 			Mate.GetPlaceAddressAsync(59.9390, 30.3150, 0, -1, 120, 80);
 
 			Form window = null;
@@ -57,14 +58,16 @@ public class PlaceAddressTests
 				window = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Controls.OfType<TextBox>().Any(t => t.ReadOnly));
 			}
 			Assert.NotNull(window);
-			string text = null;
+			string text = null, title = null;
 			System.Drawing.Point location = default(System.Drawing.Point);
 			window.Invoke(new MethodInvoker(() =>
 			{
+				title = window.Text;
 				text = window.Controls.OfType<TextBox>().Single().Text;
 				location = window.Location;
 				window.Close();
 			}));
+			Assert.Equal("Place address", title);
 			Assert.Equal("Palace Square, Saint Petersburg, Russia", text);
 			Assert.Equal(new System.Drawing.Point(120, 80), location);
 		}

@@ -30,6 +30,7 @@ namespace MapViewer.Forms
 
 		public RouteVertexForm()
 		{
+			D.Init();
 			Text = D.W("Route point");
 			FormBorderStyle = FormBorderStyle.FixedDialog;
 			StartPosition = FormStartPosition.CenterScreen;

@@ -3160,6 +3160,7 @@ namespace MapViewer
                 Point point = GetValidPoint(rect, curZoom, x, y);
                 RenderX = point.X;
                 RenderY = point.Y;
+                NeedRender = true;
             }
 
             private Point GetValidPoint(Rect rect, double curZoom, double x, double y)
