@@ -73,9 +73,10 @@ namespace MapViewer
             var fr = new FormSearch(this);
             fr.InitializeComponent();
             fr.ShowDialog();
-            if (fr.SearchString == "")
-                return;
             string fstr = fr.SearchString.ToLower();
+            fr.Dispose();
+            if (fstr == "")
+                return;
             if (CurMapLayer != null)
             {
                 for (int i = 0; i < mapLayers.Count; i++)
@@ -87,7 +88,7 @@ namespace MapViewer
                             MoveToPosition(mapLayers[i].MapObjects[j].ArrayCollection[0].GlobalPoints[0].Y,
                                 mapLayers[i].MapObjects[j].ArrayCollection[0].GlobalPoints[0].X);
                             Refresh();
-                            break;
+                            return;
                         }
                     }
                 }
@@ -304,24 +305,36 @@ namespace MapViewer
                             }
 
                             GraphicsPath graphicsPath = CreateRoundRect(pos.X - backSize / 2 + 2, pos.Y - backSize / 2 + 2, backSize, backSize, radiusCorner);
-                            graphicsTrackAnimate.FillPath(new SolidBrush(Color.FromArgb(180, 0, 0, 0)), graphicsPath);
+                            using (var brush = new SolidBrush(Color.FromArgb(180, 0, 0, 0)))
+                                graphicsTrackAnimate.FillPath(brush, graphicsPath);
+                            graphicsPath.Dispose();
                             graphicsPath = CreateRoundRect(pos.X - backSize / 2, pos.Y - backSize / 2, backSize, backSize, radiusCorner);
-                            graphicsTrackAnimate.FillPath(new SolidBrush(Color.FromArgb(200, 200, 200, 200)), graphicsPath);
+                            using (var brush = new SolidBrush(Color.FromArgb(200, 200, 200, 200)))
+                                graphicsTrackAnimate.FillPath(brush, graphicsPath);
+                            graphicsPath.Dispose();
                             graphicsPath = CreateRoundRect(pos.X - cursorSize / 2, pos.Y - cursorSize / 2, cursorSize, cursorSize, radiusCorner);
-                            graphicsTrackAnimate.FillPath(new SolidBrush(Color.FromArgb(200, 250, 250, 250)), graphicsPath);
+                            using (var brush = new SolidBrush(Color.FromArgb(200, 250, 250, 250)))
+                                graphicsTrackAnimate.FillPath(brush, graphicsPath);
                             
                             float x = pos.X - iconSize / 2;
                             float y = pos.Y - iconSize / 2;
                             graphicsTrackAnimate.DrawImage(animateMarkerImage, x, y, iconSize, iconSize);
 
+                            graphicsPath.Dispose();
                             graphicsPath = CreateRoundRect(x + 1, y - strHeight - 5, strWidth + 6, strHeight + 2, radiusCorner);
-                            graphicsTrackAnimate.FillPath(new SolidBrush(Color.FromArgb(180, 0, 0, 0)), graphicsPath);
+                            using (var brush = new SolidBrush(Color.FromArgb(180, 0, 0, 0)))
+                                graphicsTrackAnimate.FillPath(brush, graphicsPath);
+                            graphicsPath.Dispose();
                             graphicsPath = CreateRoundRect(x - 2, y - strHeight - 8, strWidth + 6, strHeight + 2, radiusCorner);
-                            graphicsTrackAnimate.FillPath(new SolidBrush(Color.FromArgb(180, 255, 255, 255)), graphicsPath);
+                            using (var brush = new SolidBrush(Color.FromArgb(180, 255, 255, 255)))
+                                graphicsTrackAnimate.FillPath(brush, graphicsPath);
 
                             graphicsTrackAnimate.DrawString(curDateString, fontBig, Brushes.Black, x + strWidth / 2f - curDateStringWidth / 2f, y - strHeight - 5);
                             graphicsTrackAnimate.DrawString(curTimeString, fontSmall, Brushes.Black, x + strWidth / 2f - curTimeStringWidth / 2f, y - 22);
+                            graphicsPath.Dispose();
                         }
+                        fontBig.Dispose();
+                        fontSmall.Dispose();
                     }
                 }
                 e.Graphics.DrawImageUnscaled(bitmapTrackAnimate, 0, 0);

@@ -158,9 +158,9 @@ namespace MapViewer {
 					editMapRouteInfo.ZoomPoints[j].Y = ypos;
 				}
 			}
-			int prevx = -9999;
-			int prevY = -9999;
 			foreach (AbonentPath t in abonentPathes) {
+				int prevx = -9999;
+				int prevY = -9999;
 				ArrayList zoomPoints = new ArrayList();
 				for (int j = 0; j < t.LocationPoints.Count; j++) {
 					int xpos = Convert.ToInt32((t.LocationPoints[j].Longitude - MapBounds.Left) * fWidthForCF);
@@ -336,7 +336,8 @@ namespace MapViewer {
 
 			zoom = 1.0 * percentForFirstView / 100.0;
 
-			using (Graphics g = Graphics.FromImage(new Bitmap(1, 1))) {
+			using (Bitmap b = new Bitmap(1, 1))
+			using (Graphics g = Graphics.FromImage(b)) {
 				dpiXkoef = g.DpiX / 96;
 			}
 

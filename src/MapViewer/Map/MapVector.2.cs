@@ -336,7 +336,8 @@ namespace MapViewer
 
                         if (firstDraw)
                         {
-                            mapParent.graphics.DrawString(D.W("Loading") + " \"" + Path.GetFileNameWithoutExtension(Caption) + "\"...", new Font("Times new roman", 14, FontStyle.Italic),
+                            using (var font = new Font("Times new roman", 14, FontStyle.Italic))
+                                mapParent.graphics.DrawString(D.W("Loading") + " \"" + Path.GetFileNameWithoutExtension(Caption) + "\"...", font,
                                     Brushes.Black, x + 1, y + 1, sf);
 
                             mapParent.graphics.DrawRectangle(Pens.Black, pX - 2, pY - 2, 404, 14);
@@ -430,6 +431,7 @@ namespace MapViewer
             {
                 MapZoneInfo.SetColor(color);
                 int BrushColor = int.Parse("60" + MapZoneInfo.Color.Substring(3), System.Globalization.NumberStyles.HexNumber);
+                Brush.Dispose();
                 Brush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(BrushColor));
             }
 

@@ -522,6 +522,7 @@ namespace MapViewer
                         editMapRouteInfo.MapRouteInfo.Points[objectIndex].Name = frm.VertexName;
                         editMapRouteInfo.MapRouteInfo.Points[objectIndex].IsKeyPoint = frm.IsKeyPoint;
                     }
+                    frm.Dispose();
                 }
             }
             else if (ctrlDown && e.Button == MouseButtons.Left)
@@ -743,6 +744,16 @@ namespace MapViewer
 
             if (MapWidth < 1) MapWidth = 1;
             if (MapHeight < 1) MapHeight = 1;
+
+            // прежние поверхности рисования освобождаются перед заменой
+            graphics?.Dispose();
+            graphicsMain?.Dispose();
+            graphicsDetect?.Dispose();
+            graphicsTrackAnimate?.Dispose();
+            bitmapDetect?.Dispose();
+            bitmapRender?.Dispose();
+            bitmapMain?.Dispose();
+            bitmapTrackAnimate?.Dispose();
 
             bitmapDetect = new Bitmap(MapWidth, MapHeight);
             bitmapRender = new Bitmap(MapWidth, MapHeight);

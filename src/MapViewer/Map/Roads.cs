@@ -62,6 +62,8 @@ namespace MapViewer
             penBlack.CompoundArray = pattern;
             gr.DrawLines(penGray, points);
             gr.DrawLines(penBlack, points);
+            penGray.Dispose();
+            penBlack.Dispose();
         }
 
         public static void DrawMajorHightWay(Graphics gr, Color color, Point[] points)
@@ -74,12 +76,15 @@ namespace MapViewer
             penBlack.CompoundArray = pattern;
             gr.DrawLines(penRed, points);
             gr.DrawLines(penBlack, points);
+            penRed.Dispose();
+            penBlack.Dispose();
         }
 
         public static void DrawPrincipalHighWay(Graphics gr, Color color, Point[] points)
         {
             Pen penBlack = new Pen(System.Drawing.Color.FromArgb(100, 50, 50), 2);
             gr.DrawLines(penBlack, points);
+            penBlack.Dispose();
         }
 
         public static void DrawRailRoad(Graphics gr, Color color, Point[] points)
@@ -96,6 +101,9 @@ namespace MapViewer
             gr.DrawLines(penWhite, points);
             gr.DrawLines(penDashed, points);
             gr.DrawLines(penBlack, points);
+            penWhite.Dispose();
+            penDashed.Dispose();
+            penBlack.Dispose();
         }
 
         public static void DrawElevation(Graphics gr, Color color, Point[] points)
@@ -106,6 +114,7 @@ namespace MapViewer
             penDashed.DashStyle = DashStyle.Custom;
             penDashed.DashPattern = dash;
             gr.DrawLines(penDashed, points);
+            penDashed.Dispose();
         }
     }
 }
