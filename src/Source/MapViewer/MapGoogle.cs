@@ -110,7 +110,7 @@ namespace MapViewer
 
             webBrowser.LoadCompleted += webBrowser_LoadCompleted;
             parentGrid.Children.Add(webBrowser);
-            HideScriptErrors(webBrowser, true);
+            webBrowser.Navigated += (s, e) => HideScriptErrors(webBrowser, true);
 
             PresentationSource source = PresentationSource.FromVisual(parentGrid);
             if (source != null)
@@ -245,7 +245,8 @@ namespace MapViewer
                     if (conturCreate)
                         webBrowser.InvokeScript(mouseMove ? "GetConturInfo" : "GetIconSizeConturInfo");
                 }
-                webBrowser.InvokeScript("SetFocus");
+                if (!isDisposed && !loadErrorPage)
+                    webBrowser.InvokeScript("SetFocus");
             }
             e.Handled = true;
         }
@@ -1646,6 +1647,7 @@ namespace MapViewer
                         {
                             Icon icon = new Icon(pointInfo.Icon);
                             image = icon.ToBitmap();
+                            icon.Dispose();
                         }
                         else
                             image = Image.FromFile(pointInfo.Icon);
@@ -1657,6 +1659,7 @@ namespace MapViewer
                 {
                     int w = image.Width > 0 ? image.Width : 24;
                     int h = image.Height > 0 ? image.Height : 24;
+                    image.Dispose();
                     if (w >= h)
                     {
                         if (w > 48)
@@ -1700,6 +1703,7 @@ namespace MapViewer
                         {
                             Icon icon = new Icon(pointInfo.Icon);
                             image = icon.ToBitmap();
+                            icon.Dispose();
                         }
                         else
                             image = Image.FromFile(pointInfo.Icon);
@@ -1711,6 +1715,7 @@ namespace MapViewer
                 {
                     int w = image.Width > 0 ? image.Width : 24;
                     int h = image.Height > 0 ? image.Height : 24;
+                    image.Dispose();
                     if (w >= h)
                     {
                         if (w > 48)
