@@ -27,6 +27,7 @@ namespace MapViewer {
                         if (iconfile.ToLower().EndsWith(".ico")) {
                             Icon icon = new Icon(iconfile);
                             img = icon.ToBitmap();
+                            icon.Dispose();
                         }
                         else {
                             img = Image.FromFile(iconfile);
@@ -60,12 +61,15 @@ namespace MapViewer {
 
                     g.DrawImage(img, 0, 0, width, height);
                     g.Flush();
+                    g.Dispose();
+                    img.Dispose();
 
                     Icon ico = Icon.FromHandle(newimage.GetHicon());
                     string newiconfile = Mate.strAppFolder + "MapPointImages\\PointIcon_" + pointInfo.Id + ".ico";
-                    FileStream fs = new FileStream(newiconfile, System.IO.FileMode.OpenOrCreate);
+                    FileStream fs = new FileStream(newiconfile, System.IO.FileMode.Create);
                     ico.Save(fs);
                     fs.Close();
+                    newimage.Dispose();
 
                     if (Pushpin != null) {
                         try {
@@ -81,7 +85,9 @@ namespace MapViewer {
                         objectIcon = this.map.Symbols.Add(newiconfile);
                         this.IconFile = iconfile;
                     }
-                    catch { }
+                    catch {
+                        this.objectIcon = null;
+                    }
                 }
                 else {
                     this.objectIcon = null;

@@ -27,7 +27,7 @@ namespace MapViewer {
         }
 
         public void ShowRoute(AxMapPoint.AxMappointControl axMappointControl) {
-            if (MapRouteInfo.IsShow && Route == null) {
+            if (MapRouteInfo.IsShow && !isEditing && Route == null) {
                 MapPoint.Location[] locations = new MapPoint.Location[MapRouteInfo.Points.Count];
                 for (int i = 0; i < MapRouteInfo.Points.Count; i++) {
                     locations[i] = axMappointControl.ActiveMap.GetLocation(MapRouteInfo.Points[i].Latitude, MapRouteInfo.Points[i].Longitude);

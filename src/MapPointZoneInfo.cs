@@ -27,11 +27,12 @@ namespace MapViewer {
         }
 
         public void ShowZone(AxMapPoint.AxMappointControl axMappointControl) {
-            if (this.MapZoneInfo.IsShow && Zone == null) {
-                MapPoint.Location[] locations = new MapPoint.Location[MapZoneInfo.Points.Count];
+            if (this.MapZoneInfo.IsShow && !isEditing && Zone == null) {
+                MapPoint.Location[] locations = new MapPoint.Location[MapZoneInfo.Points.Count + 1];
                 for (int i = 0; i < MapZoneInfo.Points.Count; i++) {
                     locations[i] = axMappointControl.ActiveMap.GetLocation(MapZoneInfo.Points[i].Y, MapZoneInfo.Points[i].X);
                 }
+                locations[MapZoneInfo.Points.Count] = locations[0];
                 Zone = axMappointControl.ActiveMap.Shapes.AddPolyline(locations);
                 Zone.Line.Visible = false;
                 Zone.Fill.Visible = true;

@@ -47,7 +47,9 @@ namespace MapViewer {
                     if (Pushpin.Location.Latitude != Latitude || Pushpin.Location.Longitude != Longitude) Pushpin.Location = map.GetLocation(Latitude, Longitude);
                     Pushpin.Name = Title;
                     Pushpin.Note = Note;
-                    switch (MapSettings.ShowInfoLabelOnMap) {
+                    if (!InfoVisible)
+                        Pushpin.BalloonState = MapPoint.GeoBalloonState.geoDisplayNone;
+                    else switch (MapSettings.ShowInfoLabelOnMap) {
                         case 0:
                             Pushpin.BalloonState = MapPoint.GeoBalloonState.geoDisplayNone;
                             break;

@@ -27,7 +27,8 @@ public class MapPointTests
 		var zone = new MapPointZoneInfo(new MapZoneInfo(4, "Depot", "#FF102030", true, "(55.75,37.6),(55.76,37.61),(55.77,37.59)"));
 
 		zone.ShowZone(control);
-		Assert.Equal(new[] { 55.75, 37.6, 55.76, 37.61, 55.77, 37.59 }, LatLons(zone.Zone));
+		// a closed outline (first vertex repeated at the end): MapPoint fills only that
+		Assert.Equal(new[] { 55.75, 37.6, 55.76, 37.61, 55.77, 37.59, 55.75, 37.6 }, LatLons(zone.Zone));
 		Assert.True(zone.Zone.Fill.Visible);
 		Assert.False(zone.Zone.Line.Visible);
 		Assert.Equal(0x302010, zone.Zone.Fill.ForeColor);
