@@ -168,6 +168,7 @@ namespace MapViewer
             Graphics g = Graphics.FromHwnd(IntPtr.Zero);
             dpiXkoef = g.DpiX/96.0;
             dpiYkoef = g.DpiY/96.0;
+            g.Dispose();
 
             //  Загрузка ресурсов локализации
             var a = Assembly.GetExecutingAssembly();
@@ -447,11 +448,7 @@ namespace MapViewer
         public Point GlobalToScreen(double latitude, double longitude)
         {
             if (!isLoaded)
-            {
-                initialCoordinates.X = longitude;
-                initialCoordinates.Y = latitude;
                 return new Point(0, 0);
-            }
             var p = new Point();
             double B = longitude;
             double L = latitude;
@@ -573,7 +570,11 @@ namespace MapViewer
             }
             catch
             {
+                return false;
             }
+            // нет какого-либо из атрибутов: привязка карты неизвестна
+            if (double.IsNaN(width + height + p1Lon + p1Lat + p1X + p1Y + p2Lon + p2Lat + p2X + p2Y + p3Lon + p3Lat + p3X + p3Y + p4Lon + p4Lat + p4X + p4Y))
+                return false;
 
             //       Вспомогательные расчеты
 
@@ -809,6 +810,12 @@ namespace MapViewer
 
         public override void MoveToPosition(double latitude, double longitude)
         {
+            // до загрузки карты запоминается начальная позиция просмотра
+            if (!isLoaded)
+            {
+                initialCoordinates.X = longitude;
+                initialCoordinates.Y = latitude;
+            }
             var point = GlobalToScreen(latitude, longitude);
             MoveToPoint(point);
         }
@@ -3148,6 +3155,8 @@ namespace MapViewer
                     formattedText.TextAlignment = TextAlignment.Center;
                     dc.DrawText(formattedText, new Point(rectInfo.X + rectInfo.Width/2, rectInfo.Y + 2));
                 }
+                else
+                    rectInfo = Rect.Empty;
                 dc.Close();
                 drawingGroupObject.Freeze();
                 mr.MainDrawingGroup.Children.Add(drawingGroupObject);
