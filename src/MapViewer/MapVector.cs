@@ -599,7 +599,7 @@ namespace MapViewer
 
         public string CoordToString(double coord, bool showSeconds)
         {
-            string resStr = ((int)coord).ToString(CultureInfo.InvariantCulture);
+            string resStr = (coord < 0 ? "-" : "") + Math.Abs((int)coord).ToString(CultureInfo.InvariantCulture);
             double fr = coord - (int)coord;
             fr *= 60;
             string minutesStr = Math.Abs((int)fr).ToString(CultureInfo.InvariantCulture);
@@ -720,6 +720,7 @@ namespace MapViewer
                             {
                                 Icon icon = new Icon(pointInfo.Icon);
                                 image = icon.ToBitmap();
+                                icon.Dispose();
                             }
                             else
                             {
@@ -763,6 +764,7 @@ namespace MapViewer
 
                         //draw marker
                         gr.DrawImage(image, rectangle);
+                        image.Dispose();
                     }
                 }
             }
@@ -813,6 +815,7 @@ namespace MapViewer
                     aaa.RotateTransform(135);
 
                     gr.FillPath(aaa, rr);
+                    aaa.Dispose();
                 }
                 else
                 {
@@ -824,14 +827,19 @@ namespace MapViewer
 
                 sb.Color = veldatix.NoteColor;
                 halo.Color = Color.FromArgb(255, veldatix.BaseColor);
+                rr.Dispose();
                 rr = CreateRoundRect(pointPosition.X - pointFormSize/2f, pointPosition.Y - pointFormSize/2f, pointFormSize, pointFormSize, radius);
                 gr.FillPath(halo, rr);
 
+                rr.Dispose();
                 rr = CreateRoundRect(pointPosition.X - veldatixSize/2f, pointPosition.Y - veldatixSize/2f, veldatixSize, veldatixSize, radius);
-                gr.FillPath(new SolidBrush(Color.FromArgb(255, 128, 130, 133)), rr);
+                using (var brush = new SolidBrush(Color.FromArgb(255, 128, 130, 133)))
+                    gr.FillPath(brush, rr);
 
+                rr.Dispose();
                 rr = CreateRoundRect(pointPosition.X - pointSize/2f, pointPosition.Y - pointSize/2f, pointSize, pointSize, radius);
                 gr.FillPath(sb, rr);
+                rr.Dispose();
 
                 gr.DrawImage(veldatix.VeldatixImage, imageX, imageY, pointSize, pointSize);
 
@@ -864,7 +872,9 @@ namespace MapViewer
                     }
 
                     rr = CreateRoundRect(imageX - 2, imageY - heightForm - 6f, widthForm + 4, heightForm + 2, 4);
-                    gr.FillPath(new SolidBrush(Color.FromArgb(100, Color.Black)), rr);
+                    using (var brush = new SolidBrush(Color.FromArgb(100, Color.Black)))
+                        gr.FillPath(brush, rr);
+                    rr.Dispose();
                     
                     veldatix.RectangleInfo.X = (int)imageX;
                     veldatix.RectangleInfo.Y = (int)imageY - heightForm - 6;
@@ -876,8 +886,10 @@ namespace MapViewer
                     rr = CreateRoundRect(imageX - 2, imageY - heightForm - 6f, widthForm + 2, heightForm - 1, 4);
                     gr.FillPath(sb, rr);
                     gr.DrawPath(Pens.Gray, rr);
+                    rr.Dispose();
 
-                    gr.DrawString(veldatix.Title, titleFont, new SolidBrush(Color.FromArgb(255, 0, 114, 188)),
+                    using (var brush = new SolidBrush(Color.FromArgb(255, 0, 114, 188)))
+                        gr.DrawString(veldatix.Title, titleFont, brush,
                                   imageX + widthForm/2f - titleSize/2f, imageY - heightForm - titleY);
 
                     for (int zz = 0; zz < noteList.Length; zz++)
@@ -891,6 +903,10 @@ namespace MapViewer
                     }
                 }
             }
+            titleFont.Dispose();
+            noteFont.Dispose();
+            sb.Dispose();
+            halo.Dispose();
         }
 
         private void Refresh()

@@ -293,6 +293,7 @@ namespace MapViewer
                             }
                             var p = new System.Drawing.Drawing2D.GraphicsPath(mapRouteInfo.Points, typesPoints);
                             gr.DrawPath(mapRouteInfo.Pen, p);
+                            p.Dispose();
                             //Рисование точек
                             for (var j = 0; j < mapRouteInfo.Points.Length; j++)
                             {
@@ -555,7 +556,7 @@ namespace MapViewer
                                 //Если свернули до одной точки
                                 if (right - left <= 20 && bottom - top <= 20)
                                 {
-                                    var p = new Point((right + left) / 2, (bottom + top) / 2);
+                                    var p = new Point((right + left) / 2 - abonentPath.Thickness / 2, (bottom + top) / 2 - abonentPath.Thickness / 2);
                                     var r = new Rectangle(p, new Size(abonentPath.Thickness, abonentPath.Thickness));
                                     gr.DrawEllipse(abonentPath.Pen, r);
                                 }
@@ -568,6 +569,7 @@ namespace MapViewer
                                     }
                                     var p = new System.Drawing.Drawing2D.GraphicsPath(abonentPath.Points, typesPoints);
                                     gr.DrawPath(abonentPath.Pen, p);
+                                    p.Dispose();
                                 }
                             }
                             else
@@ -584,6 +586,9 @@ namespace MapViewer
                 RenderObjectsToBitmap(gr);
 
             scaleGrid.Draw(gr);
+            pen.Dispose();
+            brush.Dispose();
+            strFormat.Dispose();
 
             renderNumber++;
             int end = Environment.TickCount;
@@ -603,6 +608,7 @@ namespace MapViewer
                         {
                             Icon icon = new Icon(newPointInfo.Icon);
                             iconImage = icon.ToBitmap();
+                            icon.Dispose();
                         }
                         else
                         {
@@ -638,6 +644,7 @@ namespace MapViewer
                     var y = latlon.Y - imageHeight / 2;
                     Rectangle r = new Rectangle(x, y, imageWidth, imageHeight);
                     gr.DrawImage(iconImage, r);
+                    iconImage.Dispose();
                 }
             }
         }
@@ -677,6 +684,7 @@ namespace MapViewer
                     gr.FillPolygon(brCorners, keypoint);
                     gr.DrawPolygon(Pens.Gray, keypoint);
                 }
+                brCorners.Dispose();
             }
         }
 
@@ -691,6 +699,7 @@ namespace MapViewer
                 }
                 var p = new System.Drawing.Drawing2D.GraphicsPath(editMapRouteInfo.Points, typesPoints);
                 gr.DrawPath(editMapRouteInfo.Pen, p);
+                p.Dispose();
                 Point[] keypoint = new Point[4];
                 SolidBrush brCorners = new SolidBrush(Color.FromArgb(Int32.Parse("99FFFFFF", System.Globalization.NumberStyles.HexNumber)));
                 for (int j = 0; j < editMapRouteInfo.Points.Length; j++)
@@ -713,6 +722,7 @@ namespace MapViewer
                         gr.DrawPolygon(Pens.Gray, keypoint);
                     }
                 }
+                brCorners.Dispose();
             }
         }
 
@@ -733,6 +743,7 @@ namespace MapViewer
                     {
                         gr.DrawLine(dashPen, createMapZoneInfo.Points[createMapZoneInfo.Points.Length - 1], curCreatePoint);
                     }
+                    dashPen.Dispose();
                 }
                 Point[] keypoint = new Point[4];
                 for (int j = 0; j < createMapZoneInfo.Points.Length; j++)
@@ -760,11 +771,13 @@ namespace MapViewer
                     }
                     var p = new System.Drawing.Drawing2D.GraphicsPath(createMapRouteInfo.Points, typesPoints);
                     gr.DrawPath(createMapRouteInfo.Pen, p);
+                    p.Dispose();
                 }
                 if (!createRouteComplete && createMapRouteInfo.Points.Length != 0)
                 {
                     Pen dashPen = new Pen(Brushes.Black, 1) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash };
                     gr.DrawLine(dashPen, createMapRouteInfo.Points[createMapRouteInfo.Points.Length - 1], curCreatePoint);
+                    dashPen.Dispose();
                 }
                 Point[] keypoint = new Point[4];
                 for (int j = 0; j < createMapRouteInfo.Points.Length; j++)

@@ -593,6 +593,7 @@ namespace MapViewer
                 {
                     var icon = new Icon(fileName);
                     animateMarkerImage = icon.ToBitmap();
+                    icon.Dispose();
                 }
                 else
                 {
@@ -837,7 +838,8 @@ namespace MapViewer
                         return;
                     }
                     int dpiX, dpiY;
-                    using (Graphics gfx = Graphics.FromImage(new Bitmap(1, 1)))
+                    using (Bitmap b = new Bitmap(1, 1))
+                    using (Graphics gfx = Graphics.FromImage(b))
                     {
                         dpiX = (int)gfx.DpiX;
                         dpiY = (int)gfx.DpiY;
