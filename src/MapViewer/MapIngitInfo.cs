@@ -23,6 +23,7 @@ namespace MapViewer
         {
             MapZoneInfo.SetColor(color);
             var transparendColor = int.Parse("60" + MapZoneInfo.Color.Substring(3), NumberStyles.HexNumber);
+            Brush.Dispose();
             Brush = new SolidBrush(Color.FromArgb(transparendColor));
         }
 

@@ -318,6 +318,7 @@ namespace MapViewer
 
 						GraphicsPath gp = new GraphicsPath(mapIngitRouteInfo.Points, arr);
 						gr.DrawPath(mapIngitRouteInfo.Pen, gp);
+						gp.Dispose();
 
 						for (int j = 0; j < mapIngitRouteInfo.MapRouteInfo.Points.Count; j++)
 						{
@@ -377,7 +378,7 @@ namespace MapViewer
 							}
 							if (maxX - minX <= 20 && maxY - minY <= 20)
 							{
-								Point point1 = new Point((maxX + minX) / 2, (maxY + minY) / 2);
+								Point point1 = new Point((maxX + minX) / 2 - abonentPath.Thickness / 2, (maxY + minY) / 2 - abonentPath.Thickness / 2);
 								Rectangle rect = new Rectangle(point1, new System.Drawing.Size(abonentPath.Thickness, abonentPath.Thickness));
 								gr.DrawEllipse(abonentPath.Pen, rect);
 							}
@@ -389,6 +390,7 @@ namespace MapViewer
 
 								GraphicsPath gp = new GraphicsPath(pnts, arr);
 								gr.DrawPath(abonentPath.Pen, gp);
+								gp.Dispose();
 							}
 						}
 						else
@@ -439,27 +441,39 @@ namespace MapViewer
 							axgwControl.SetGeoCenter(latitude, longitude);
 
 						GraphicsPath path = CreateRoundRect(renderX - sZ / 2 + 2, renderY - sZ / 2 + 2, sZ, sZ, radius);
-						gr.FillPath(new SolidBrush(System.Drawing.Color.FromArgb(180, 0, 0, 0)), path);
+						using (var brush = new SolidBrush(System.Drawing.Color.FromArgb(180, 0, 0, 0)))
+							gr.FillPath(brush, path);
+						path.Dispose();
 
 						path = CreateRoundRect(renderX - sZ / 2, renderY - sZ / 2, sZ, sZ, radius);
-						gr.FillPath(new SolidBrush(System.Drawing.Color.FromArgb(200, 200, 200, 200)), path);
+						using (var brush = new SolidBrush(System.Drawing.Color.FromArgb(200, 200, 200, 200)))
+							gr.FillPath(brush, path);
+						path.Dispose();
 
 						path = CreateRoundRect(renderX - kX / 2, renderY - kX / 2, kX, kX, radius);
-						gr.FillPath(new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(200, 250, 250, 250)), path);
+						using (var brush = new SolidBrush(System.Drawing.Color.FromArgb(200, 250, 250, 250)))
+							gr.FillPath(brush, path);
+						path.Dispose();
 
 						float X = renderX - sX / 2;
 						float Y = renderY - sX / 2;
 						gr.DrawImage(animateMarkerImage, X, Y, sX, sX);
 
 						path = CreateRoundRect(X + 1, Y - 34 - 5, w + 6, 36, radius);
-						gr.FillPath(new SolidBrush(System.Drawing.Color.FromArgb(180, 0, 0, 0)), path);
+						using (var brush = new SolidBrush(System.Drawing.Color.FromArgb(180, 0, 0, 0)))
+							gr.FillPath(brush, path);
+						path.Dispose();
 
 						path = CreateRoundRect(X - 2, Y - 34 - 8, w + 6, 36, radius);
-						gr.FillPath(new SolidBrush(System.Drawing.Color.FromArgb(180, 255, 255, 255)), path);
+						using (var brush = new SolidBrush(System.Drawing.Color.FromArgb(180, 255, 255, 255)))
+							gr.FillPath(brush, path);
+						path.Dispose();
 
 						gr.DrawString(date, fnt1, System.Drawing.Brushes.Black, 2 + X + w / 2f - w1 / 2f, Y - 34 - 5);
 						gr.DrawString(time, fnt2, System.Drawing.Brushes.Black, 2 + X + w / 2f - w2 / 2f, Y - 21);
 					}
+					fnt1.Dispose();
+					fnt2.Dispose();
 				}
 			}
 
@@ -467,7 +481,7 @@ namespace MapViewer
 			{
 				Point startPoint = new Point(Math.Min(conturBegPoint.X, conturEndPoint.X), Math.Min(conturBegPoint.Y, conturEndPoint.Y));
 				Point endPoint = new Point(Math.Max(conturBegPoint.X, conturEndPoint.X), Math.Max(conturBegPoint.Y, conturEndPoint.Y));
-				gr.DrawRectangle(new System.Drawing.Pen(System.Drawing.Color.Black, 1), startPoint.X, startPoint.Y, endPoint.X - startPoint.X, endPoint.Y - startPoint.Y);
+				gr.DrawRectangle(System.Drawing.Pens.Black, startPoint.X, startPoint.Y, endPoint.X - startPoint.X, endPoint.Y - startPoint.Y);
 			}
 			
 			if (editMapZoneInfo != null) //Редактирование области
@@ -511,6 +525,7 @@ namespace MapViewer
 					gr.FillPolygon(virtBrush, ppnts);
 					gr.DrawPolygon(System.Drawing.Pens.Gray, ppnts);
 				}
+				virtBrush.Dispose();
 			}
 
 			if (createMapZoneInfo != null) //Создание области
@@ -529,6 +544,7 @@ namespace MapViewer
 					gr.DrawLine(pen, createMapZoneInfo.Points[0], curCreatePoint);
 					if (createMapZoneInfo.Points.Length > 1)
 						gr.DrawLine(pen, createMapZoneInfo.Points[createMapZoneInfo.Points.Length - 1], curCreatePoint);
+					pen.Dispose();
 				}
 
 				for (int i = 0; i < createMapZoneInfo.Points.Length; i++)
@@ -553,6 +569,7 @@ namespace MapViewer
 
 				GraphicsPath gp = new GraphicsPath(editMapRouteInfo.Points, arr);
 				gr.DrawPath(editMapRouteInfo.Pen, gp);
+				gp.Dispose();
 
 				SolidBrush virtBrush = new SolidBrush(System.Drawing.Color.FromArgb(int.Parse("99FFFFFF", System.Globalization.NumberStyles.HexNumber)));
 				for (int i = 0; i < pnts.Length; i++)
@@ -579,6 +596,7 @@ namespace MapViewer
 						gr.DrawPolygon(System.Drawing.Pens.Gray, ppnts);
 					}
 				}
+				virtBrush.Dispose();
 			}
 
 			if (createMapRouteInfo != null) //создание маршрута
@@ -593,12 +611,14 @@ namespace MapViewer
 
 					GraphicsPath gp = new GraphicsPath(createMapRouteInfo.Points, arr);
 					gr.DrawPath(createMapRouteInfo.Pen, gp);
+					gp.Dispose();
 				}
 
 				if (!createRouteComplete && createMapRouteInfo.Points.Length > 0)
 				{
 					System.Drawing.Pen pen = new System.Drawing.Pen(System.Drawing.Brushes.Black, 1) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash };
 					gr.DrawLine(pen, createMapRouteInfo.Points[createMapRouteInfo.Points.Length - 1], curCreatePoint);
+					pen.Dispose();
 				}
 
 				for (int i = 0; i < createMapRouteInfo.Points.Length; i++)
@@ -624,6 +644,7 @@ namespace MapViewer
 						{
 							System.Drawing.Icon icon = new System.Drawing.Icon(newPointInfo.Icon);
 							img = icon.ToBitmap();
+							icon.Dispose();
 						}
 						else
 						{
@@ -660,6 +681,7 @@ namespace MapViewer
 					int y = renderY - height / 2;
 					Rectangle rect = new Rectangle(x, y, width, height);
 					gr.DrawImage(img, rect);
+					img.Dispose();
 				}
 			}
 
@@ -668,6 +690,7 @@ namespace MapViewer
 				veldatixToolTip.Tag = null;
 				veldatixToolTip.Visibility = Visibility.Hidden;
 			}
+			gr.Dispose();
 		}
 
 		private void axGWControl_LostFocus(object sender, EventArgs e)
@@ -1461,6 +1484,8 @@ namespace MapViewer
 						linGrBrush.InterpolationColors = cb;
 						linGrBrush.RotateTransform(135);
 						gr.FillPath(linGrBrush, path);
+						linGrBrush.Dispose();
+						path.Dispose();
 					}
 					else
 					{
@@ -1468,6 +1493,7 @@ namespace MapViewer
 						noteSBr.Color = System.Drawing.Color.FromArgb(100, System.Drawing.Color.Black);
 						GraphicsPath path = CreateRoundRect(renderX - sZ / 2 + shiftX, renderY - sZ / 2 + shiftX, sZ, sZ, radius);
 						gr.FillPath(noteSBr, path);
+						path.Dispose();
 					}
 
 					#region note
@@ -1477,12 +1503,16 @@ namespace MapViewer
 
 					GraphicsPath path1 = CreateRoundRect(renderX - sZ / 2, renderY - sZ / 2, sZ, sZ, radius);
 					gr.FillPath(noteSBr, path1);
+					path1.Dispose();
 
 					path1 = CreateRoundRect(renderX - kX / 2, renderY - kX / 2, kX, kX, radius);
-					gr.FillPath(new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(255, 128, 130, 133)), path1);
+					using (var brush = new SolidBrush(System.Drawing.Color.FromArgb(255, 128, 130, 133)))
+						gr.FillPath(brush, path1);
+					path1.Dispose();
 
 					path1 = CreateRoundRect(renderX - sX / 2, renderY - sX / 2, sX, sX, radius);
 					gr.FillPath(whiteSBr, path1);
+					path1.Dispose();
 
 					gr.DrawImage(veldatixObject.VeldatixImage, X, Y, sX, sX);
 
@@ -1515,7 +1545,9 @@ namespace MapViewer
 						}
 
 						path1 = CreateRoundRect(X - 2, Y - hh - 6, w + 4, hh + 2, 4);
-						gr.FillPath(new SolidBrush(System.Drawing.Color.FromArgb(100, System.Drawing.Color.Black)), path1);
+						using (var brush = new SolidBrush(System.Drawing.Color.FromArgb(100, System.Drawing.Color.Black)))
+							gr.FillPath(brush, path1);
+						path1.Dispose();
 
 						veldatixObject.RectangleInfo.X = (int)X;
 						veldatixObject.RectangleInfo.Y = (int)Y - hh - 3;
@@ -1527,8 +1559,10 @@ namespace MapViewer
 						path1 = CreateRoundRect(X - 2, Y - hh - 6, w + 2, hh - 1, 4);
 						gr.FillPath(whiteSBr, path1);
 						gr.DrawPath(System.Drawing.Pens.Gray, path1);
+						path1.Dispose();
 
-						gr.DrawString(veldatixObject.Title, fnt1, new SolidBrush(System.Drawing.Color.FromArgb(255, 0, 114, 188)), X + w / 2f - w1 / 2f, Y - hh - dd);
+						using (var brush = new SolidBrush(System.Drawing.Color.FromArgb(255, 0, 114, 188)))
+							gr.DrawString(veldatixObject.Title, fnt1, brush, X + w / 2f - w1 / 2f, Y - hh - dd);
 
 						for (int i = 0; i < arr.Length; i++)
 						{
@@ -1544,6 +1578,10 @@ namespace MapViewer
 					#endregion
 				}
 			}
+			fnt1.Dispose();
+			fnt2.Dispose();
+			whiteSBr.Dispose();
+			noteSBr.Dispose();
 		}
 
 		void RenderPoints(Graphics gr)
@@ -1564,6 +1602,7 @@ namespace MapViewer
 							{
 								System.Drawing.Icon icon = new System.Drawing.Icon(pointInfo.Icon);
 								img = icon.ToBitmap();
+								icon.Dispose();
 							}
 							else
 							{
@@ -1604,6 +1643,7 @@ namespace MapViewer
 						pointsRectList[pointInfo.Id] = rect;
 
 						gr.DrawImage(img, rect);
+						img.Dispose();
 					}
 				}
 			}
@@ -2783,6 +2823,8 @@ namespace MapViewer
 		public override void ClearTracks()
 		{
 			abonentPathes.Clear();
+			animateTrackIndex = -1;
+			trackPointIndex = 0;
 
 			if (mapIsLoaded)
 				axgwControl.Refresh();

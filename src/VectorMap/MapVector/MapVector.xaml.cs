@@ -637,6 +637,8 @@ namespace MapViewer
         {
             forceRenderAll = true;
             abonentPathes.Clear();
+            animateTrackIndex = -1;
+            trackPointIndex = 0;
             Refresh();
         }
 
