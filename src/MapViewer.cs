@@ -177,6 +177,7 @@ namespace MapViewer
                     {
                         System.Drawing.Icon icon = new System.Drawing.Icon(iconFileName);
                         objimage = icon.ToBitmap();
+                        icon.Dispose();
                     }
                     else
                     {
@@ -191,6 +192,10 @@ namespace MapViewer
                 }
                 catch
                 {
+                    if (image != null && image != MapResources.IconDefault)
+                    {
+                        image.Dispose();
+                    }
                     image = MapResources.IconDefault;
                 }
             }
@@ -226,6 +231,7 @@ namespace MapViewer
                 {
                     System.Drawing.Icon icon = new System.Drawing.Icon(FileName);
                     objimage = icon.ToBitmap();
+                    icon.Dispose();
                 }
                 else
                 {

@@ -28,7 +28,7 @@ namespace MapViewer
 			if (OnGetLocationStarted != null)
 			{
 				System.Windows.Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal,
-					new Action(() => OnGetLocationStarted(null, null)));
+					new Action(() => OnGetLocationStarted?.Invoke(null, null)));
 			}
 		}
 
@@ -38,7 +38,7 @@ namespace MapViewer
 			if (OnGetLocationFinished != null)
 			{
 				System.Windows.Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal,
-					new Action(() => OnGetLocationFinished(null, null)));
+					new Action(() => OnGetLocationFinished?.Invoke(null, null)));
 			}
 		}
 

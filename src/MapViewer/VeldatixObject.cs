@@ -65,6 +65,7 @@ namespace MapViewer
 				if(fileName.ToLower().EndsWith(".ico")) {
 					var iconImg = new Icon(fileName);
 					img = iconImg.ToBitmap();
+					iconImg.Dispose();
 				}
 				else
 					img = Image.FromFile(fileName);
@@ -76,6 +77,8 @@ namespace MapViewer
 			}
 			catch
 			{
+				if (VeldatixImage != MapResources.IconDefault) VeldatixImage.Dispose();
+				IconFileName = fileName;
 				SetDefaultImage();
 			}
 		}
