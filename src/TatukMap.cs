@@ -1293,6 +1293,7 @@ namespace MapViewer
 							{
 								var ico = new System.Drawing.Icon(pointInfo.Icon);
 								icon = ico.ToBitmap();
+								ico.Dispose();
 							}
 							else
 								icon = System.Drawing.Image.FromFile(pointInfo.Icon);
@@ -1323,8 +1324,8 @@ namespace MapViewer
 						var screenCoords = GIS.MapToScreen(GetMapCoordinates(pointInfo.Longitude, pointInfo.Latitude));
 						var halfIconWidth = (int)width / 2;
 						var halfIconHeight = (int)height / 2;
-						var imgLeft = (int)screenCoords.X - halfIconWidth / 2;
-						var imgTop = (int)screenCoords.Y - halfIconHeight / 2;
+						var imgLeft = (int)screenCoords.X - halfIconWidth;
+						var imgTop = (int)screenCoords.Y - halfIconHeight;
 						var backgroundRectangle = new Rectangle((int)imgLeft, (int)imgTop, (int)width, (int)height);
 						pointsRectList[pointInfo.Id] = backgroundRectangle;
 
@@ -1332,6 +1333,7 @@ namespace MapViewer
 						{
 							e.Graphics.DrawImage(icon, backgroundRectangle);
 						}
+						icon.Dispose();
 					}
 				}
 			}
@@ -1444,24 +1446,34 @@ namespace MapViewer
 				linerBrush.InterpolationColors = blend;
 				linerBrush.RotateTransform(135f);
 				e.Graphics.FillPath(linerBrush, path);
+				linerBrush.Dispose();
+				path.Dispose();
 			}
 			else
 			{
 				int gp = (MapSettings.MapIconFormat == 0) ? 3 : 4;
 				var shadowPath = CreateRoundRect(pntImg.X - seaseteSize / 2 + gp, pntImg.Y - seaseteSize / 2 + gp, seaseteSize, seaseteSize, corner);
-				e.Graphics.FillPath(new SolidBrush(System.Drawing.Color.FromArgb(100, System.Drawing.Color.Black)), shadowPath);
+				using (var brush = new SolidBrush(System.Drawing.Color.FromArgb(100, System.Drawing.Color.Black)))
+					e.Graphics.FillPath(brush, shadowPath);
+				shadowPath.Dispose();
 			}
 			// Подложка для значка объекта (окрашивается в цвет состояния МСУ)
 			path = CreateRoundRect(pntImg.X - seaseteSize / 2, pntImg.Y - seaseteSize / 2, seaseteSize, seaseteSize, corner);
-			e.Graphics.FillPath(new SolidBrush(isAnimatedAbonent ? System.Drawing.Color.FromArgb(200, 200, 200, 200) : veldatixObject.BaseColor), path);
+			using (var brush = new SolidBrush(isAnimatedAbonent ? System.Drawing.Color.FromArgb(200, 200, 200, 200) : veldatixObject.BaseColor))
+				e.Graphics.FillPath(brush, path);
+			path.Dispose();
 
 			// Белая подложка для значка объекта
 			path = CreateRoundRect(pntImg.X - whiteSize / 2, pntImg.Y - whiteSize / 2, whiteSize, whiteSize, corner);
-			e.Graphics.FillPath(new SolidBrush(isAnimatedAbonent ? System.Drawing.Color.FromArgb(200, 250, 250, 250) : System.Drawing.Color.FromArgb(255, 128, 130, 133)), path);
+			using (var brush = new SolidBrush(isAnimatedAbonent ? System.Drawing.Color.FromArgb(200, 250, 250, 250) : System.Drawing.Color.FromArgb(255, 128, 130, 133)))
+				e.Graphics.FillPath(brush, path);
+			path.Dispose();
 
 			// Подложка для значка объекта (окрашивается в цвет статуса МСУ)
 			path = CreateRoundRect(pntImg.X - iconSize / 2, pntImg.Y - iconSize / 2, iconSize, iconSize, corner);
-			e.Graphics.FillPath(isAnimatedAbonent ? Brushes.LightGray : new SolidBrush(veldatixObject.NoteColor), path);
+			using (var brush = new SolidBrush(isAnimatedAbonent ? System.Drawing.Color.LightGray : veldatixObject.NoteColor))
+				e.Graphics.FillPath(brush, path);
+			path.Dispose();
 
 			// Значок объекта
 			if (veldatixObject.IconImage != null)
@@ -1490,7 +1502,9 @@ namespace MapViewer
 				}
 				// Тень под всплывающей подсказкой
 				path = CreateRoundRect(imgLt2 - 2, imgTp2 - infoHeight - 6, maxWidth + 4, infoHeight + 2, 4);
-				e.Graphics.FillPath(new SolidBrush(System.Drawing.Color.FromArgb(100, System.Drawing.Color.Black)), path);
+				using (var brush = new SolidBrush(System.Drawing.Color.FromArgb(100, System.Drawing.Color.Black)))
+					e.Graphics.FillPath(brush, path);
+				path.Dispose();
 
 				corner = (infoHeight == 20) ? 3 : 5;
 				var gp = veldatixObject.IsEmergencyObject ? 4 : 0;
@@ -1503,8 +1517,10 @@ namespace MapViewer
 				path = CreateRoundRect(imgLt2 - 2, imgTp2 - infoHeight - 6 - gp, maxWidth + 2, infoHeight - 1, 4);
 				e.Graphics.FillPath(sb, path);
 				e.Graphics.DrawPath(Pens.Gray, path);
+				path.Dispose();
 
-				e.Graphics.DrawString(title, fontTitle, ((isAnimatedAbonent) ? Brushes.Black : new SolidBrush(System.Drawing.Color.FromArgb(255, 0, 114, 188))), imgLt2 + maxWidth / 2f - widthTitle / 2f, imgTp2 - infoHeight - corner - gp);
+				using (var brush = new SolidBrush((isAnimatedAbonent) ? System.Drawing.Color.Black : System.Drawing.Color.FromArgb(255, 0, 114, 188)))
+					e.Graphics.DrawString(title, fontTitle, brush, imgLt2 + maxWidth / 2f - widthTitle / 2f, imgTp2 - infoHeight - corner - gp);
 				for (int i = 0; i < notes.Length; i++)
 				{
 					if (notes[i].Length > 0)
@@ -1521,6 +1537,9 @@ namespace MapViewer
 				veldatixObject.RectangleInfo.Width = 0;
 				veldatixObject.RectangleInfo.Height = 0;
 			}
+			fontTitle.Dispose();
+			fontNote.Dispose();
+			sb.Dispose();
 		}
 
 		private void trackAnimationLayer_PaintLayer(object sender, TGIS_PaintLayerEventArgs e)
@@ -2259,6 +2278,8 @@ namespace MapViewer
 					}
 					else
 						iconFile = image.UriSource.LocalPath.StartsWith("/") ? image.UriSource.LocalPath.Substring(1) : image.UriSource.LocalPath;
+					if (animateAbonent != null)
+						animateAbonent.Remove();
 					animateAbonent = new VeldatixTatukObject(iconFile, abonentLayer, 0);
 					var time = abonentPathes[animateTrackIndex].LocationPoints[trackPointIndex].Time;
 					animateAbonent.Title = time.ToString("d");
@@ -2545,7 +2566,7 @@ namespace MapViewer
 			var sb = new StringBuilder();
 			if (createMapZoneInfo != null)
 			{
-				for (int i = 0; i < createMapZoneInfo.Points.Length; i++)
+				for (int i = 0; i < createMapZoneInfo.MapZoneInfo.Points.Count; i++)
 					sb.Append("(" + createMapZoneInfo.MapZoneInfo.Points[i].Y.ToString(CultureInfo.InvariantCulture) + "," + createMapZoneInfo.MapZoneInfo.Points[i].X.ToString(CultureInfo.InvariantCulture) + "),");
 				if (sb.Length > 0)
 					sb.Remove(sb.Length - 1, 1);

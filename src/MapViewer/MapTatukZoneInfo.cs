@@ -50,6 +50,7 @@ namespace MapViewer
 			int colorVar = int.Parse("60" + MapZoneInfo.Color.Substring(3),
 						 NumberStyles.HexNumber);
 
+			Brush.Dispose();
 			Brush = new SolidBrush(Color.FromArgb(colorVar));
 		}
 

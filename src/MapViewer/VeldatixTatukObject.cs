@@ -163,6 +163,7 @@ namespace MapViewer
 						{
 							var iconImg = new Icon(iconFileName);
 							img = iconImg.ToBitmap();
+							iconImg.Dispose();
 						}
 						else
 							img = Image.FromFile(iconFileName);
