@@ -71,7 +71,7 @@ namespace MapViewer
                 return;
             }
 
-            var distanceNoCount = 0.0;
+            var trackLength = 0.0;
             var locationInfos = new List<LocationDataInfo>();
             foreach (var locationInfo in LocationPoints.Select(info => new LocationDataInfo(info.Time, info.Latitude, info.Longitude, info.Speed, info.GetParkingTicks())
                                                                                             {
@@ -80,11 +80,11 @@ namespace MapViewer
                                                                                             }))
             {
                 locationInfos.Add(locationInfo);
-                distanceNoCount += locationInfo.Distance;
+                trackLength += locationInfo.Distance;
             }
             LocationPoints = locationInfos;
 
-            Distance = (int)Math.Round(distanceNoCount);
+            Distance = (int)Math.Round(trackLength);
 		    IsMetric = false;
 		}
 	}
