@@ -68,7 +68,7 @@ namespace MapViewer
             Refresh();
         }
 
-        private void mi0_Click(object sender, EventArgs e)
+        private void miFind_Click(object sender, EventArgs e)
         {
             var fr = new FormSearch(this);
             fr.InitializeComponent();
@@ -95,7 +95,7 @@ namespace MapViewer
             }
         }        
 
-        private void mi4_Click(object sender, EventArgs e)
+        private void miPlaceAddress_Click(object sender, EventArgs e)
         {
             System.Windows.Point p = ScreenToGlobal(new Point(mapX, mapY));
             Mate.GetPlaceAddressAsync(p.Y, p.X, GeoService, -1, screenX, screenY);
