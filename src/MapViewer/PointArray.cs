@@ -8,7 +8,7 @@ namespace MapViewer
     /// Список точек, передаваемый странице карты Google: скрипт читает Count и элементы через GetItem
     /// </summary>
     [ComVisible(true)]
-    public class MyArr
+    public class PointArray
     {
         private readonly List<RoutePoint> points = new List<RoutePoint>();
 

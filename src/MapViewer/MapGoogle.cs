@@ -36,7 +36,7 @@ namespace MapViewer
         private ComExtend comExtend;
         private readonly string iconsFolder = Mate.strAppFolder + @"Resources";
 
-        private readonly Dictionary<int, VeldatixGoogleObject> msUqueue = new Dictionary<int, VeldatixGoogleObject>();
+        private readonly Dictionary<int, VeldatixGoogleObject> veldatixQueue = new Dictionary<int, VeldatixGoogleObject>();
         private VeldatixGoogleObject _veldatixQueueCenter;
         private readonly Dictionary<int, VeldatixGoogleObject> veldatixList = new Dictionary<int, VeldatixGoogleObject>();
         private int lookingForObjectId = -1;
@@ -68,7 +68,7 @@ namespace MapViewer
         private bool mousePress;
         private bool mouseMove;
         private bool conturCreate;
-        private bool karaul;
+        private bool ctrlHeldOnFocus;
         private bool zoneIsCreate;
         private bool routeIsCreate;
         private VeldatixGoogleObject emergencyVeldatixObject;
@@ -144,7 +144,7 @@ namespace MapViewer
         {
             if (Mate.GetAsyncKeyState(System.Windows.Forms.Keys.LControlKey) < 0
                 || Mate.GetAsyncKeyState(System.Windows.Forms.Keys.RControlKey) < 0)
-                karaul = true;
+                ctrlHeldOnFocus = true;
             else if (!isDisposed && !loadErrorPage)
                 webBrowser.InvokeScript("SetFocus");
         }
@@ -219,7 +219,7 @@ namespace MapViewer
                 case Key.LeftCtrl:
                 case Key.RightCtrl:
                     {
-                        if (!karaul && Mate.GetAsyncKeyState(System.Windows.Forms.Keys.LButton) >= 0
+                        if (!ctrlHeldOnFocus && Mate.GetAsyncKeyState(System.Windows.Forms.Keys.LButton) >= 0
                             && Mate.GetAsyncKeyState(System.Windows.Forms.Keys.RButton) >= 0)
                         {
                             webBrowser.Focus();
@@ -237,7 +237,7 @@ namespace MapViewer
         {
             if (e.Key == Key.LeftCtrl || e.Key == Key.RightCtrl)
             {
-                karaul = false;
+                ctrlHeldOnFocus = false;
                 if (ctrlDown)
                 {
                     ctrlDown = false;
@@ -282,7 +282,7 @@ namespace MapViewer
         {
             if (pageIsLoad)
                 return veldatixList.ContainsKey(objectId);
-            return !loadErrorPage && msUqueue.ContainsKey(objectId);
+            return !loadErrorPage && veldatixQueue.ContainsKey(objectId);
         }
 
         public override string GetFileName()
@@ -400,8 +400,8 @@ namespace MapViewer
                             {
                             }
                         }
-                        else if (!loadErrorPage && !msUqueue.ContainsKey(mapVeldatixInfo.VeldatixId))
-                            msUqueue.Add(mapVeldatixInfo.VeldatixId, veldatixObject);
+                        else if (!loadErrorPage && !veldatixQueue.ContainsKey(mapVeldatixInfo.VeldatixId))
+                            veldatixQueue.Add(mapVeldatixInfo.VeldatixId, veldatixObject);
                     }
                 }
                 if (isCenter)
@@ -409,9 +409,9 @@ namespace MapViewer
             }
             else if (!loadErrorPage)
             {
-                if (msUqueue.ContainsKey(mapVeldatixInfo.VeldatixId))
+                if (veldatixQueue.ContainsKey(mapVeldatixInfo.VeldatixId))
                 {
-                    VeldatixGoogleObject veldatixObject = msUqueue[mapVeldatixInfo.VeldatixId];
+                    VeldatixGoogleObject veldatixObject = veldatixQueue[mapVeldatixInfo.VeldatixId];
                     veldatixObject.Latitude = mapVeldatixInfo.Latitude;
                     veldatixObject.Longitude = mapVeldatixInfo.Longitude;
                     veldatixObject.Title = mapVeldatixInfo.Title;
@@ -434,10 +434,10 @@ namespace MapViewer
                         BaseColor = mapVeldatixInfo.StatusColor
                     };
 
-                    msUqueue.Add(mapVeldatixInfo.VeldatixId, veldatixObject);
+                    veldatixQueue.Add(mapVeldatixInfo.VeldatixId, veldatixObject);
                 }
                 if (isCenter)
-                    _veldatixQueueCenter = msUqueue[mapVeldatixInfo.VeldatixId];
+                    _veldatixQueueCenter = veldatixQueue[mapVeldatixInfo.VeldatixId];
             }
         }
 
@@ -466,8 +466,8 @@ namespace MapViewer
                     DeleteFromMap(objectId);
                 }
             }
-            else if (!loadErrorPage && msUqueue.ContainsKey(objectId))
-                msUqueue.Remove(objectId);
+            else if (!loadErrorPage && veldatixQueue.ContainsKey(objectId))
+                veldatixQueue.Remove(objectId);
         }
 
         public override void SetObjectTitle(int objectId, string title)
@@ -480,8 +480,8 @@ namespace MapViewer
                     SetTitle(veldatixList[objectId]);
                 }
             }
-            else if (!loadErrorPage && msUqueue.ContainsKey(objectId) && msUqueue[objectId].Title != title)
-                msUqueue[objectId].Title = title;
+            else if (!loadErrorPage && veldatixQueue.ContainsKey(objectId) && veldatixQueue[objectId].Title != title)
+                veldatixQueue[objectId].Title = title;
         }
 
         public override void SetObjectNote(int objectId, string note)
@@ -494,8 +494,8 @@ namespace MapViewer
                     SetTitle(veldatixList[objectId]);
                 }
             }
-            else if (!loadErrorPage && msUqueue.ContainsKey(objectId) && msUqueue[objectId].Note != note)
-                msUqueue[objectId].Note = note;
+            else if (!loadErrorPage && veldatixQueue.ContainsKey(objectId) && veldatixQueue[objectId].Note != note)
+                veldatixQueue[objectId].Note = note;
         }
 
         public override void SetObjectNoteColor(int objectId, Color color)
@@ -508,8 +508,8 @@ namespace MapViewer
                     ChangeNoteColor(veldatixList[objectId]);
                 }
             }
-            else if (!loadErrorPage && msUqueue.ContainsKey(objectId))
-                msUqueue[objectId].NoteColor = color;
+            else if (!loadErrorPage && veldatixQueue.ContainsKey(objectId))
+                veldatixQueue[objectId].NoteColor = color;
         }
 
         public override void SetObjectIcon(int objectId, string fileName)
@@ -523,9 +523,9 @@ namespace MapViewer
                         SetIcon(objectId, fileName);
                     }
             }
-            else if (!loadErrorPage && msUqueue.ContainsKey(objectId))
-                if (msUqueue[objectId].IconFileName != fileName)
-                    msUqueue[objectId].IconFileName = fileName;
+            else if (!loadErrorPage && veldatixQueue.ContainsKey(objectId))
+                if (veldatixQueue[objectId].IconFileName != fileName)
+                    veldatixQueue[objectId].IconFileName = fileName;
         }
 
         public override void SetObjectInfoVisible(int objectId, bool infoVisible)
@@ -538,8 +538,8 @@ namespace MapViewer
                     SetTitle(veldatixList[objectId]);
                 }
             }
-            else if (!loadErrorPage && msUqueue.ContainsKey(objectId) && msUqueue[objectId].InfoVisible != infoVisible)
-                msUqueue[objectId].InfoVisible = infoVisible;
+            else if (!loadErrorPage && veldatixQueue.ContainsKey(objectId) && veldatixQueue[objectId].InfoVisible != infoVisible)
+                veldatixQueue[objectId].InfoVisible = infoVisible;
         }
 
         public override void SetObjectStatusColor(int objectId, Color color)
@@ -552,8 +552,8 @@ namespace MapViewer
                     ChangeStatusColor(veldatixList[objectId]);
                 }
             }
-            else if (!loadErrorPage && msUqueue.ContainsKey(objectId))
-                msUqueue[objectId].BaseColor = color;
+            else if (!loadErrorPage && veldatixQueue.ContainsKey(objectId))
+                veldatixQueue[objectId].BaseColor = color;
         }
 
         public override void SetObjectStatusEmpty(int objectId)
@@ -566,8 +566,8 @@ namespace MapViewer
                     ChangeStatusColor(veldatixList[objectId]);
                 }
             }
-            else if (!loadErrorPage && msUqueue.ContainsKey(objectId))
-                msUqueue[objectId].BaseColor = Color.LightGray;
+            else if (!loadErrorPage && veldatixQueue.ContainsKey(objectId))
+                veldatixQueue[objectId].BaseColor = Color.LightGray;
         }
 
         public override void ShowAll(List<int> listVeldatixId)
@@ -617,7 +617,7 @@ namespace MapViewer
 
             double lastLat = 0;
             double lastLon = 0;
-            MyArr points = new MyArr();
+            PointArray points = new PointArray();
             List<LocationDataInfo> newLocationPoints = new List<LocationDataInfo>();
             foreach (LocationDataInfo ldi in locationPoints)
             {
@@ -890,7 +890,7 @@ namespace MapViewer
 
             bool redactorMode = false;
 
-            MyArr points = new MyArr();
+            PointArray points = new PointArray();
 
             double lastLat = 0;
             double lastLon = 0;
@@ -1022,8 +1022,8 @@ namespace MapViewer
 
             bool redactorMode = false;
 
-            MyArr points = new MyArr();
-            MyArr keyPoints = new MyArr();
+            PointArray points = new PointArray();
+            PointArray keyPoints = new PointArray();
 
             double lastLat = 0;
             double lastLon = 0;
@@ -1453,7 +1453,7 @@ namespace MapViewer
                 webBrowser.InvokeScript("CenterMap", latitude, longitude);
         }
 
-        private void ShowTrack(MyArr points, int thickness, string color)
+        private void ShowTrack(PointArray points, int thickness, string color)
         {
             if (pageIsLoad && !isDisposed)
                 this.webBrowser.InvokeScript("ShowTrack", points, thickness, color);
@@ -1471,13 +1471,13 @@ namespace MapViewer
                 this.webBrowser.InvokeScript("ClearTracks");
         }
 
-        private void ShowRoute(int routeId, MyArr arrpoints, int thickness, string color, MyArr myarr)
+        private void ShowRoute(int routeId, PointArray points, int thickness, string color, PointArray keyPoints)
         {
             if (pageIsLoad && !isDisposed)
-                this.webBrowser.InvokeScript("ShowRoute", routeId, arrpoints, thickness, color, myarr);
+                this.webBrowser.InvokeScript("ShowRoute", routeId, points, thickness, color, keyPoints);
         }
 
-        private bool BeginEditRouteScript(int routeId, MyArr points, int thickness, string color)
+        private bool BeginEditRouteScript(int routeId, PointArray points, int thickness, string color)
         {
             bool redactorMode = false;
             if (pageIsLoad && !isDisposed)
@@ -1553,13 +1553,13 @@ namespace MapViewer
                 this.webBrowser.InvokeScript("ClearRoutes");
         }
 
-        private void ShowZone(int zoneId, MyArr points, string color)
+        private void ShowZone(int zoneId, PointArray points, string color)
         {
             if (pageIsLoad && !isDisposed)
                 this.webBrowser.InvokeScript("ShowZone", zoneId, points, color);
         }
 
-        private bool BeginEditZoneScript(int zoneId, MyArr points, string color)
+        private bool BeginEditZoneScript(int zoneId, PointArray points, string color)
         {
             bool redactorMode = false;
             if (pageIsLoad && !isDisposed)
@@ -1886,9 +1886,9 @@ namespace MapViewer
                 pageIsLoad = true;
                 SetMapSettings();
                 RefreshPoints();
-                if (msUqueue.Count > 0)
+                if (veldatixQueue.Count > 0)
                 {
-                    foreach (var item in msUqueue)
+                    foreach (var item in veldatixQueue)
                     {
                         AddToMap(item.Value, false);
                         try
@@ -1904,7 +1904,7 @@ namespace MapViewer
                         {
                         }
                     }
-                    msUqueue.Clear();
+                    veldatixQueue.Clear();
                     if (_veldatixQueueCenter != null)
                     {
                         MoveToObject(_veldatixQueueCenter.ObjectId, true);
