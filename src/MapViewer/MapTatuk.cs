@@ -1410,13 +1410,13 @@ namespace MapViewer
 			string title = veldatixObject.Title;
 			string note = veldatixObject.Note;
 			float iconSize = (MapSettings.MapIconFormat == 0) ? 16 : 24;
-			float seaseteSize = (MapSettings.MapIconFormat == 0) ? 22 : 30;
+			float statusBackgroundSize = (MapSettings.MapIconFormat == 0) ? 22 : 30;
 			float lumenSize = (MapSettings.MapIconFormat == 0) ? 28 : 36;
 			float whiteSize = iconSize + 2;
 			if (dpiXkoef != 1f)
 			{
 				iconSize *= dpiXkoef;
-				seaseteSize *= dpiXkoef;
+				statusBackgroundSize *= dpiXkoef;
 				whiteSize *= dpiXkoef;
 				lumenSize *= dpiXkoef;
 			}
@@ -1424,10 +1424,10 @@ namespace MapViewer
 			float imgLt2 = pntImg.X - iconSize / 2;
 			float imgTp2 = pntImg.Y - iconSize / 2;
 			e.Shape.Params.Marker.Size = (int)(-iconSize);
-			veldatixObject.RectangleIcon.X = pntImg.X - seaseteSize / 2;
-			veldatixObject.RectangleIcon.Y = pntImg.Y - seaseteSize / 2;
-			veldatixObject.RectangleIcon.Width = seaseteSize;
-			veldatixObject.RectangleIcon.Height = seaseteSize;
+			veldatixObject.RectangleIcon.X = pntImg.X - statusBackgroundSize / 2;
+			veldatixObject.RectangleIcon.Y = pntImg.Y - statusBackgroundSize / 2;
+			veldatixObject.RectangleIcon.Width = statusBackgroundSize;
+			veldatixObject.RectangleIcon.Height = statusBackgroundSize;
 
 			float corner = (MapSettings.MapIconFormat == 0) ? 2 : 4;
 			if (dpiXkoef != 1f)
@@ -1452,13 +1452,13 @@ namespace MapViewer
 			else
 			{
 				int gp = (MapSettings.MapIconFormat == 0) ? 3 : 4;
-				var shadowPath = CreateRoundRect(pntImg.X - seaseteSize / 2 + gp, pntImg.Y - seaseteSize / 2 + gp, seaseteSize, seaseteSize, corner);
+				var shadowPath = CreateRoundRect(pntImg.X - statusBackgroundSize / 2 + gp, pntImg.Y - statusBackgroundSize / 2 + gp, statusBackgroundSize, statusBackgroundSize, corner);
 				using (var brush = new SolidBrush(System.Drawing.Color.FromArgb(100, System.Drawing.Color.Black)))
 					e.Graphics.FillPath(brush, shadowPath);
 				shadowPath.Dispose();
 			}
 			// Подложка для значка объекта (окрашивается в цвет состояния МСУ)
-			path = CreateRoundRect(pntImg.X - seaseteSize / 2, pntImg.Y - seaseteSize / 2, seaseteSize, seaseteSize, corner);
+			path = CreateRoundRect(pntImg.X - statusBackgroundSize / 2, pntImg.Y - statusBackgroundSize / 2, statusBackgroundSize, statusBackgroundSize, corner);
 			using (var brush = new SolidBrush(isAnimatedAbonent ? System.Drawing.Color.FromArgb(200, 200, 200, 200) : veldatixObject.BaseColor))
 				e.Graphics.FillPath(brush, path);
 			path.Dispose();
