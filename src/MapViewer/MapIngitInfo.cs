@@ -29,17 +29,17 @@ namespace MapViewer
 
         public MapIngitZoneInfo Copy()
         {
-            var iConfig = new MapZoneInfo(MapZoneInfo.ZoneId, MapZoneInfo.Caption, MapZoneInfo.Color, MapZoneInfo.IsShow, "");
+            var mapZoneInfo = new MapZoneInfo(MapZoneInfo.ZoneId, MapZoneInfo.Caption, MapZoneInfo.Color, MapZoneInfo.IsShow, "");
             for (int i = 0; i < MapZoneInfo.Points.Count; i++)
             {
-                iConfig.Points.Add(new System.Windows.Point(MapZoneInfo.Points[i].X, MapZoneInfo.Points[i].Y));
+                mapZoneInfo.Points.Add(new System.Windows.Point(MapZoneInfo.Points[i].X, MapZoneInfo.Points[i].Y));
             }
-            var pointer = new MapIngitZoneInfo(iConfig) {Points = new Point[Points.Length]};
+            var res = new MapIngitZoneInfo(mapZoneInfo) {Points = new Point[Points.Length]};
             for (int i = 0; i < Points.Length; i++)
             {
-                pointer.Points[i] = Points[i];
+                res.Points[i] = Points[i];
             }
-            return pointer;
+            return res;
         }
     }
 
@@ -70,17 +70,17 @@ namespace MapViewer
 
         public MapIngitRouteInfo Copy()
         {
-            var iConfig = new MapRouteInfo(MapRouteInfo.RouteId, MapRouteInfo.Name, MapRouteInfo.Color, MapRouteInfo.Radius, MapRouteInfo.IsShow, "");
+            var mapRouteInfo = new MapRouteInfo(MapRouteInfo.RouteId, MapRouteInfo.Name, MapRouteInfo.Color, MapRouteInfo.Radius, MapRouteInfo.IsShow, "");
             for (int i = 0; i < MapRouteInfo.Points.Count; i++)
             {
-                iConfig.Points.Add(new RoutePoint(MapRouteInfo.Points[i].Latitude, MapRouteInfo.Points[i].Longitude, MapRouteInfo.Points[i].Name, MapRouteInfo.Points[i].IsKeyPoint));
+                mapRouteInfo.Points.Add(new RoutePoint(MapRouteInfo.Points[i].Latitude, MapRouteInfo.Points[i].Longitude, MapRouteInfo.Points[i].Name, MapRouteInfo.Points[i].IsKeyPoint));
             }
-            var pointer = new MapIngitRouteInfo(iConfig) { Points = new Point[Points.Length] };
+            var res = new MapIngitRouteInfo(mapRouteInfo) { Points = new Point[Points.Length] };
             for (int i = 0; i < Points.Length; i++)
             {
-                pointer.Points[i] = Points[i];
+                res.Points[i] = Points[i];
             }
-            return pointer;
+            return res;
         }
     }
 }

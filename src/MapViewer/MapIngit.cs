@@ -420,12 +420,12 @@ namespace MapViewer
 					int w2 = TextRenderer.MeasureText(time, fnt2).Width;
 					int w = Math.Max(w1, w2);
 					float sX = MapSettings.MapIconFormat == 0 ? 16 : 24;
-					float sZ = MapSettings.MapIconFormat == 0 ? 22 : 30;
-					float kX = (float)(sX + 2);
+					float statusBackgroundSize = MapSettings.MapIconFormat == 0 ? 22 : 30;
+					float kX = sX + 2;
 					if (dpiXkoef != 1)
 					{
 						sX = sX * dpiXkoef;
-						sZ = sZ * dpiXkoef;
+						statusBackgroundSize = statusBackgroundSize * dpiXkoef;
 						kX = kX * dpiXkoef;
 					}
 
@@ -440,12 +440,12 @@ namespace MapViewer
 						if (renderX < 14 || renderY < 24 || renderX + 14 > axgwControl.Width || renderY + 14 > axgwControl.Height)
 							axgwControl.SetGeoCenter(latitude, longitude);
 
-						GraphicsPath path = CreateRoundRect(renderX - sZ / 2 + 2, renderY - sZ / 2 + 2, sZ, sZ, radius);
+						GraphicsPath path = CreateRoundRect(renderX - statusBackgroundSize / 2 + 2, renderY - statusBackgroundSize / 2 + 2, statusBackgroundSize, statusBackgroundSize, radius);
 						using (var brush = new SolidBrush(System.Drawing.Color.FromArgb(180, 0, 0, 0)))
 							gr.FillPath(brush, path);
 						path.Dispose();
 
-						path = CreateRoundRect(renderX - sZ / 2, renderY - sZ / 2, sZ, sZ, radius);
+						path = CreateRoundRect(renderX - statusBackgroundSize / 2, renderY - statusBackgroundSize / 2, statusBackgroundSize, statusBackgroundSize, radius);
 						using (var brush = new SolidBrush(System.Drawing.Color.FromArgb(200, 200, 200, 200)))
 							gr.FillPath(brush, path);
 						path.Dispose();
@@ -1430,13 +1430,13 @@ namespace MapViewer
 				return;
 
 			float sX = MapSettings.MapIconFormat == 0 ? 16 : 24;
-			float sZ = MapSettings.MapIconFormat == 0 ? 22 : 30;
+			float statusBackgroundSize = MapSettings.MapIconFormat == 0 ? 22 : 30;
 			float sB = MapSettings.MapIconFormat == 0 ? 28 : 36;
-			float kX = (float)(sX + 2);
+			float kX = sX + 2;
 			if (dpiXkoef != 1)
 			{
 				sX = sX * dpiXkoef;
-				sZ = sZ * dpiXkoef;
+				statusBackgroundSize = statusBackgroundSize * dpiXkoef;
 				kX = kX * dpiXkoef;
 				sB = sB * dpiXkoef;
 			}
@@ -1479,7 +1479,7 @@ namespace MapViewer
 
 						System.Drawing.Drawing2D.ColorBlend cb = new ColorBlend();
 
-						cb.Positions = new[] { 0, (float)0.50, 1 };
+						cb.Positions = new[] { 0, 0.5f, 1 };
 						cb.Colors = new[] { System.Drawing.Color.FromArgb(255, 255, 0, 0), System.Drawing.Color.FromArgb(255, 255, 180, 180), System.Drawing.Color.FromArgb(255, 255, 0, 0) };
 						linGrBrush.InterpolationColors = cb;
 						linGrBrush.RotateTransform(135);
@@ -1491,7 +1491,7 @@ namespace MapViewer
 					{
 						int shiftX = MapSettings.MapIconFormat == 0 ? 3 : 4;
 						noteSBr.Color = System.Drawing.Color.FromArgb(100, System.Drawing.Color.Black);
-						GraphicsPath path = CreateRoundRect(renderX - sZ / 2 + shiftX, renderY - sZ / 2 + shiftX, sZ, sZ, radius);
+						GraphicsPath path = CreateRoundRect(renderX - statusBackgroundSize / 2 + shiftX, renderY - statusBackgroundSize / 2 + shiftX, statusBackgroundSize, statusBackgroundSize, radius);
 						gr.FillPath(noteSBr, path);
 						path.Dispose();
 					}
@@ -1501,7 +1501,7 @@ namespace MapViewer
 					whiteSBr.Color = veldatixObject.NoteColor;
 					noteSBr.Color = System.Drawing.Color.FromArgb(255, veldatixObject.BaseColor);
 
-					GraphicsPath path1 = CreateRoundRect(renderX - sZ / 2, renderY - sZ / 2, sZ, sZ, radius);
+					GraphicsPath path1 = CreateRoundRect(renderX - statusBackgroundSize / 2, renderY - statusBackgroundSize / 2, statusBackgroundSize, statusBackgroundSize, radius);
 					gr.FillPath(noteSBr, path1);
 					path1.Dispose();
 
@@ -2025,7 +2025,7 @@ namespace MapViewer
 						dpiY = (int)gr.DpiY;
 					}
 
-					Rectangle sz = dpiX == 96 && dpiY == 96 ? new Rectangle(0, 0, (int)windowsFormsHost.RenderSize.Width, (int)windowsFormsHost.RenderSize.Height) : new Rectangle(0, 0, (int)(windowsFormsHost.RenderSize.Width * dpiX / (double)96), (int)(windowsFormsHost.RenderSize.Height * dpiY / (double)96));
+					Rectangle sz = dpiX == 96 && dpiY == 96 ? new Rectangle(0, 0, (int)windowsFormsHost.RenderSize.Width, (int)windowsFormsHost.RenderSize.Height) : new Rectangle(0, 0, (int)(windowsFormsHost.RenderSize.Width * dpiX / 96), (int)(windowsFormsHost.RenderSize.Height * dpiY / 96));
 
 					using (Bitmap bitmap = new Bitmap(sz.Width, sz.Height))
 					{
