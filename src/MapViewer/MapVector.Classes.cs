@@ -378,7 +378,7 @@ namespace MapViewer
 
                 Thickness = thickness;
                 Color = color;
-                Pen = new Pen(System.Drawing.Color.FromArgb((byte)color.R, (byte)color.G, (byte)color.B), thickness);
+                Pen = new Pen(System.Drawing.Color.FromArgb(color.R, color.G, color.B), thickness);
                 Pen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
                 Pen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
                 Pen.LineJoin = System.Drawing.Drawing2D.LineJoin.Round;

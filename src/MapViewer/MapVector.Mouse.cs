@@ -338,12 +338,12 @@ namespace MapViewer
                             }
                         if (tpVeldatix != null)
                         {
-                            if (veldatixToolTip.Tag == null || (int)tpVeldatix.ObjectId != (int)veldatixToolTip.Tag)
+                            if (veldatixToolTip.Tag == null || tpVeldatix.ObjectId != (int)veldatixToolTip.Tag)
                             {
                                 if (veldatixToolTip.Active)
                                     veldatixToolTip.Hide(toolTipControl);
 
-                                veldatixToolTip.Tag = (int)tpVeldatix.ObjectId;
+                                veldatixToolTip.Tag = tpVeldatix.ObjectId;
 
                                 toolTipControl.Left = tpVeldatix.RenderX + (tpVeldatix.VeldatixImage.Width / 2) + 3;
                                 toolTipControl.Top = (tpVeldatix.RenderY - (tpVeldatix.VeldatixImage.Height / 2) - 3);
@@ -612,7 +612,7 @@ namespace MapViewer
                         RenderMap(graphicsDetect, 1);
                         Color eventColor = bitmapDetect.GetPixel(e.X, e.Y);
 
-                        int id = (int)(eventColor.R) * 65536 + (int)(eventColor.G) * 256 + (int)(eventColor.B);                        
+                        int id = eventColor.R * 65536 + eventColor.G * 256 + eventColor.B;                        
                         toolTip.Hide(pictureBox);
                         string objectType = "";
 

@@ -289,7 +289,7 @@ namespace MapViewer
                             var typesPoints = new byte[mapRouteInfo.Points.Length];
                             for (var j = 0; j < typesPoints.Length; j++)
                             {
-                                typesPoints[j] = (byte)(((int)System.Drawing.Drawing2D.PathPointType.Line));
+                                typesPoints[j] = (byte)System.Drawing.Drawing2D.PathPointType.Line;
                             }
                             var p = new System.Drawing.Drawing2D.GraphicsPath(mapRouteInfo.Points, typesPoints);
                             gr.DrawPath(mapRouteInfo.Pen, p);
@@ -419,7 +419,7 @@ namespace MapViewer
                                         gr.DrawRectangle(pen, x, y, 2, 2);
                                         if (IsCanPrint(x, y, 5) && font != null)
                                         {
-                                            gr.DrawString(text, font, brush, (float)x, (float)y, strFormat);
+                                            gr.DrawString(text, font, brush, x, y, strFormat);
                                         }
                                     }
                                     else
@@ -460,7 +460,7 @@ namespace MapViewer
                                 var y = (top + bottom) / 2;
                                 if (IsCanPrint(x, y, 5))
                                 {
-                                    gr.DrawString(CurMapLayerObjects[n].Name, Types.PolygonsTypes[type].Font, Brushes.Black, (float)x, (float)y, strFormat);
+                                    gr.DrawString(CurMapLayerObjects[n].Name, Types.PolygonsTypes[type].Font, Brushes.Black, x, y, strFormat);
                                 }
                             }
                         }
@@ -565,7 +565,7 @@ namespace MapViewer
                                     var typesPoints = new byte[abonentPath.Points.Length];
                                     for (var j = 0; j < typesPoints.Length; j++)
                                     {
-                                        typesPoints[j] = (byte)(((int)System.Drawing.Drawing2D.PathPointType.Line));
+                                        typesPoints[j] = (byte)System.Drawing.Drawing2D.PathPointType.Line;
                                     }
                                     var p = new System.Drawing.Drawing2D.GraphicsPath(abonentPath.Points, typesPoints);
                                     gr.DrawPath(abonentPath.Pen, p);
@@ -695,7 +695,7 @@ namespace MapViewer
                 var typesPoints = new byte[editMapRouteInfo.Points.Length];
                 for (var j = 0; j < typesPoints.Length; j++)
                 {
-                    typesPoints[j] = (byte)(((int)System.Drawing.Drawing2D.PathPointType.Line));
+                    typesPoints[j] = (byte)System.Drawing.Drawing2D.PathPointType.Line;
                 }
                 var p = new System.Drawing.Drawing2D.GraphicsPath(editMapRouteInfo.Points, typesPoints);
                 gr.DrawPath(editMapRouteInfo.Pen, p);
@@ -767,7 +767,7 @@ namespace MapViewer
                     var typesPoints = new byte[createMapRouteInfo.Points.Length];
                     for (var j = 0; j < typesPoints.Length; j++)
                     {
-                        typesPoints[j] = (byte)(((int)System.Drawing.Drawing2D.PathPointType.Line));
+                        typesPoints[j] = (byte)System.Drawing.Drawing2D.PathPointType.Line;
                     }
                     var p = new System.Drawing.Drawing2D.GraphicsPath(createMapRouteInfo.Points, typesPoints);
                     gr.DrawPath(createMapRouteInfo.Pen, p);
