@@ -99,7 +99,7 @@ namespace MapViewer
         }
 
         public static RenderTypeLine[] LinesTypes = new RenderTypeLine[256];
-        public static RenderTypePolygon[] PolygonsTypes = new RenderTypePolygon[256];
+        public static RenderTypePolygon[] PolygonsTypes = new RenderTypePolygon[MapVector.MaxPolygonTypes];
         public static RenderTypePoint[] LabelType = new RenderTypePoint[65536];
         public static SolidBrush ZoneBrush = null;
 
