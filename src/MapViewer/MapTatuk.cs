@@ -1322,11 +1322,11 @@ namespace MapViewer
 							}
 						}
 						var screenCoords = GIS.MapToScreen(GetMapCoordinates(pointInfo.Longitude, pointInfo.Latitude));
-						var halfIconWidth = (int)width / 2;
-						var halfIconHeight = (int)height / 2;
+						var halfIconWidth = width / 2;
+						var halfIconHeight = height / 2;
 						var imgLeft = (int)screenCoords.X - halfIconWidth;
 						var imgTop = (int)screenCoords.Y - halfIconHeight;
-						var backgroundRectangle = new Rectangle((int)imgLeft, (int)imgTop, (int)width, (int)height);
+						var backgroundRectangle = new Rectangle(imgLeft, imgTop, width, height);
 						pointsRectList[pointInfo.Id] = backgroundRectangle;
 
 						if (screenCoords.X >= -halfIconWidth && screenCoords.Y >= -halfIconHeight && screenCoords.X <= GIS.Width + halfIconWidth && screenCoords.Y <= GIS.Height + halfIconHeight)
@@ -1584,8 +1584,8 @@ namespace MapViewer
 						}
 					}
 					var screenCoords = GIS.MapToScreen(GetMapCoordinates(newPointInfo.Longitude, newPointInfo.Latitude));
-					var halfIconWidth = (int)width / 2;
-					var halfIconHeight = (int)height / 2;
+					var halfIconWidth = width / 2;
+					var halfIconHeight = height / 2;
 					var imgLeft = (int)screenCoords.X - halfIconWidth / 2;
 					var imgTop = (int)screenCoords.Y - halfIconHeight / 2;
 					var backgroundRectangle = new Rectangle(imgLeft, imgTop, width, height);
